@@ -61,7 +61,7 @@ namespace MelraBex {
                         $"Allow the {english} aspect for allied Lemurians.",
                         "Разрешить этот аспект союзным лемурам.",
                         entry => new CheckBoxOption(entry, new CheckBoxConfig { name = english }),
-                        name: russianName);
+                        russianKey: russianName);
                     Enabled[buff.name].SettingChanged += (_, _) => Revision++;
                 }
                 if (russian != Language.currentLanguage) russian?.UnloadStrings();

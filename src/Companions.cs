@@ -17,7 +17,7 @@ using UnityEngine.Networking;
 
 namespace MelraBex;
 
-enum CompanionSpecies
+public enum CompanionSpecies
 {
     Lemurian,
     Beetle,
@@ -53,7 +53,7 @@ static class Companions
         species = Settings.Bind(config, "Companions", "Companion species", CompanionSpecies.Lemurian,
             "Choose what hatches from eggs. Applies to a new run. Vermin, Gup and Construct require DLC1; Lynx requires DLC4.",
             "Выбирает, кто вылупляется из яиц. Со следующего нового забега. Для гупов, паразитов и конструкта нужен DLC1, для рысей DLC4.",
-            entry => new ChoiceOption(entry), title: "Вид питомца");
+            entry => new ChoiceOption(entry), russianKey: "Вид питомца");
         Run.onRunStartGlobal += OnRunStart;
     }
 

@@ -15,6 +15,12 @@ using BaseOption = RiskOfOptions.Options.BaseOption;
 
 namespace MelraBex
 {
+    internal enum GrowthPreset { Base, Tuned, Manual }
+
+    internal enum GrowthMode { PerContribution, PerItem }
+
+    internal enum GrowthCategory { White, Green, Red, Boss, Lunar }
+
     internal static class ItemGrowth
     {
         /// <summary>

@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace MelraBex
 {
+    internal enum PetState { Retired, Alive, Reviving, WithoutBody }
+
     internal static class PetRules
     {
         /// <summary>

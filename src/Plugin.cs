@@ -16,6 +16,8 @@ using UnityEngine.Networking;
 
 namespace MelraBex
 {
+    internal enum DeathPolicy { KeepForRun, RemoveContribution, KeepUntilWipe }
+
     [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.KingEnderBrine.ProperSave", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.SoftDependency)]
@@ -87,7 +89,7 @@ namespace MelraBex
             BossesUsePetSlots = Settings.Bind(Config, "Companions", "Bosses count towards pet limit", true,
                 "If disabled, each player can recruit bosses on top of their usual pet limit.",
                 "Если выключено, каждый игрок может приручать боссов сверх общего лимита питомцев.",
-                c => new CheckBoxOption(c), nameRu: "Боссы занимают места питомцев");
+                c => new CheckBoxOption(c), russianKey: "Боссы занимают места питомцев");
             LeashDistance = Settings.Bind(Config, "Companions", "Teleport distance", 100f,
                 "Distance in meters to the living owner or nearest living player.",
                 "Расстояние в метрах до живого владельца или ближайшего живого игрока.",
@@ -104,12 +106,12 @@ namespace MelraBex
             GroundProtection = Settings.Bind(Config, "Companions", "Ground hazard protection", true,
                 "Persistent ground hazards can damage allied Lemurians but cannot finish them off.",
                 "Лужи и длительные наземные зоны наносят урон союзным лемурам, но не добивают их.",
-                c => new CheckBoxOption(c), nameRu: "Защита от луж и наземных зон");
+                c => new CheckBoxOption(c), russianKey: "Защита от луж и наземных зон");
             AspectRules.Configure(Config);
             NoAllyCollision = Settings.Bind(Config, "Companions", "Disable ally collision", true,
                 "Let players pass through allied creatures and drones.",
                 "Позволяет игрокам проходить сквозь союзных существ и дронов.",
-                c => new CheckBoxOption(c), nameRu: "Отключить коллизию с союзниками");
+                c => new CheckBoxOption(c), russianKey: "Отключить коллизию с союзниками");
             // Runs before the new key is bound, so a value stored under the old key can be carried
             // to the new one.
             Settings.Migrate(Config,
@@ -122,7 +124,7 @@ namespace MelraBex
             HideFloorClutter = Settings.Bind(Config, "Visual effects", "Hide ground clutter", false,
                 "Locally hide pickup particles, money packs and coin effects. Item models stay visible.",
                 "Локально скрывает частицы подбираемых предметов, мешки золота и эффекты монет. Модели предметов видны.",
-                c => new CheckBoxOption(c), nameRu: "Скрыть мусор на полу");
+                c => new CheckBoxOption(c), russianKey: "Скрыть мусор на полу");
             LemurVolume = Settings.Bind(Config, "Visual effects", "Lemurian volume", 100,
                 "Local volume of sounds emitted by allied Lemurians, including voices and attacks.",
                 "Локальная громкость звуков союзных лемуров, включая голос и атаки.",

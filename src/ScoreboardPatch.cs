@@ -62,7 +62,7 @@ namespace MelraBex
                 var isObject = AccessTools.Method(typeof(Object), "op_Implicit");
                 var hasLocalPool = AccessTools.Method(typeof(TeamInventoryRow.SharedPoolCount), nameof(HasCountSource));
                 var matcher = new CodeMatcher(instructions);
-                matcher.MatchForward(false,
+                matcher.MatchStartForward(
                         new CodeMatch(instruction => instruction.LoadsField(masterField)),
                         new CodeMatch(instruction => instruction.Calls(isObject))
                     );
