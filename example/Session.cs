@@ -83,6 +83,7 @@ public sealed class Session
             if (words.Count > 0) Dispatch(words[0].ToLowerInvariant(), words.Skip(1).ToArray());
         }
         catch (CommandException mistake) { Console.WriteLine(mistake.Message); }
+        catch (Exception fault) { Engine.Report(fault); Console.WriteLine($"The command failed: {fault.Message}"); }
         finally { Console.SetOut(console); }
         return output.ToString();
     }
@@ -205,7 +206,7 @@ public sealed class Session
         foreach (var pair in objects.Where(pair => !pair.Value).ToArray())
         {
             objects.Remove(pair.Key);
-            if (!pair.Key.StartsWith("p")) Console.WriteLine($"{pair.Key} is gone.");
+            if (!System.Text.RegularExpressions.Regex.IsMatch(pair.Key, "^p[0-9]+$")) Console.WriteLine($"{pair.Key} is gone.");
         }
     }
 
@@ -214,6 +215,9 @@ public sealed class Session
         Engine.RunFrame();
         Announce();
     }
+
+    /// <summary>The object the host knows by this name, such as p1, pet2 or egg3.</summary>
+    public GameObject this[string name] => objects.TryGetValue(name, out var obj) && obj ? obj : null;
 
     private GameObject Find(string name) => objects.TryGetValue(name, out var obj) && obj ? obj : throw new CommandException($"There is no {name}.");
 
@@ -226,7 +230,7 @@ public sealed class Session
         return body && body.healthComponent.alive ? body : throw new CommandException($"{name} has no living body.");
     }
 
-    private static ItemDef Item(string name) =>
+    private static ItemDef FindItem(string name) =>
         ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(name)) ?? ItemCatalog.allItems.Select(ItemCatalog.GetItemDef)
             .FirstOrDefault(def => Is(def.name, name) || Is(RoR2.Language.GetString(def.nameToken), name)) ?? throw new CommandException($"There is no item {name}.");
 
@@ -278,6 +282,7 @@ public sealed class Session
         int before = names.Count;
         load();
         Engine.RunFrame();
+        foreach (var left in objects.Where(pair => !pair.Value).ToArray()) objects.Remove(left.Key);
         var stage = SceneCatalog.GetSceneDefForCurrentScene();
         var spawned = names.Skip(before).Where(pair => pair.Key && !pair.Key.GetComponent<CharacterMaster>()).ToList();
         Console.WriteLine($"Stage {Run.instance.stageClearCount + 1}: {stage.cachedName} ({RoR2.Language.GetString(stage.nameToken)}). Spawned: "
@@ -325,7 +330,7 @@ public sealed class Session
 
     private void Give(CharacterBody body, string itemName, int count)
     {
-        var item = Item(itemName);
+        var item = FindItem(itemName);
         if (count < 1) throw new CommandException("The count is at least 1.");
         body.inventory.GiveItemPermanent(item.itemIndex, count);
         Console.WriteLine($"{NameOf(body)} picks up {count} {item.name} ({RoR2.Language.GetString(item.nameToken)}).");
@@ -362,7 +367,9 @@ public sealed class Session
         var picker = OpenPicker(master);
         if (!picker) return;
         var buttons = picker.panel.buttons;
-        Console.WriteLine($"{NameOf(master)}'s picker on {NameOf(picker.gameObject)} \"{picker.GetContextString(master.GetBody().GetComponent<Interactor>())}\": {buttons.Count} option(s).");
+        var interactor = master.GetBody().GetComponent<Interactor>();
+        string context = picker.GetComponents<IInteractable>().Select(i => i.GetContextString(interactor)).FirstOrDefault(text => !string.IsNullOrEmpty(text));
+        Console.WriteLine($"{NameOf(master)}'s picker on {NameOf(picker.gameObject)} \"{context}\": {buttons.Count} option(s).");
         for (int i = 0; i < buttons.Count; i++)
         {
             var label = buttons[i].transform.Find("Label").GetComponent<TextMeshProUGUI>().text;
@@ -520,6 +527,8 @@ public sealed class Session
         counters.Clear();
         Loading.Load(path);
         for (int frame = 0; frame < 100 && Loading.IsLoading; frame++) Engine.RunFrame();
+        // The first second of play after the loading screen.
+        Engine.RunFor(1f);
         NameNewMasters();
         Console.WriteLine($"Loaded {path}: stage {Run.instance.stageClearCount + 1}, {SceneCatalog.GetSceneDefForCurrentScene().cachedName}.");
         foreach (var pet in Companions()) Console.WriteLine($"{NameOf(pet)} is back: {NameOf(pet.GetBody()?.gameObject)}, owner {NameOf(pet.minionOwnership.ownerMaster)}.");

@@ -109,10 +109,10 @@ namespace RoR2
             ("AffixHaunted", "EliteHauntedEquipment", EliteDef.DevotionEvolutionLevel.Medium, "ELITE_MODIFIER_HAUNTED", "Celestine {0}", "Небесный {0}", null)
         };
 
-        // body, English, Russian, health, flags (f flying, c champion, m mechanical, v void, p player), special or death state
+        // body, English, Russian, health, flags (f flying, c champion, m mechanical, v void), special or death state
         private static readonly (string, string, string, float, string, string)[] Bodies =
         {
-            ("CommandoBody", "Commando", "Коммандос", 110, "p", null),
+            ("CommandoBody", "Commando", "Коммандос", 110, "", null),
             ("LemurianBody", "Lemurian", "Лемурианец", 80, "", null),
             ("DevotedLemurianBody", "Lemurian", "Лемурианец", 80, "", null),
             ("DevotedLemurianBruiserBody", "Elder Lemurian", "Старший лемурианец", 900, "", null),
@@ -266,8 +266,7 @@ namespace RoR2
             {
                 var stem = name.Substring(0, name.Length - 4);
                 var prefab = Prefab(name, null, typeof(NetworkIdentity), typeof(TeamComponent), typeof(HealthComponent), typeof(CharacterMotor), typeof(CapsuleCollider),
-                    typeof(InputBankTest), typeof(ModelLocator), typeof(EntityStateMachine), typeof(AkGameObj), typeof(CharacterBody));
-                if (flags.Contains('p')) prefab.AddComponent<Interactor>();
+                    typeof(InputBankTest), typeof(ModelLocator), typeof(EntityStateMachine), typeof(AkGameObj), typeof(Interactor), typeof(CharacterBody));
                 var model = Prefab("mdl" + stem, prefab.transform, typeof(SkinnedMeshRenderer), typeof(HurtBox), typeof(EntityLocator), typeof(AkGameObj));
                 model.GetComponent<HurtBox>().healthComponent = prefab.GetComponent<HealthComponent>();
                 model.GetComponent<EntityLocator>().entity = prefab;

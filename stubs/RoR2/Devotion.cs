@@ -90,11 +90,11 @@ namespace RoR2
             }
         }
 
-        /// <summary>Equips a random available aspect of the level's devotion tier.</summary>
+        /// <summary>Equips a random available aspect: a low one, or at higher levels a low or medium one.</summary>
         public static void GenerateEliteBuff(CharacterBody body, DevotedLemurianController devotedCntroller, bool isLowLevel)
         {
-            var level = isLowLevel ? EliteDef.DevotionEvolutionLevel.Low : EliteDef.DevotionEvolutionLevel.Medium;
-            var elites = EliteCatalog.eliteDefs.Where(elite => elite.devotionLevel == level && elite.IsAvailable() && elite.eliteEquipmentDef).ToArray();
+            var elites = EliteCatalog.eliteDefs.Where(elite => (isLowLevel ? elite.devotionLevel == EliteDef.DevotionEvolutionLevel.Low
+                : elite.devotionLevel is EliteDef.DevotionEvolutionLevel.Low or EliteDef.DevotionEvolutionLevel.Medium) && elite.IsAvailable() && elite.eliteEquipmentDef).ToArray();
             if (elites.Length == 0) return;
             var chosen = elites[Random.Range(0, elites.Length)];
             body.inventory.SetEquipmentIndex(chosen.eliteEquipmentDef.equipmentIndex, body.inventory.activeEquipmentLocation);
