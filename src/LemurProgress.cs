@@ -116,9 +116,10 @@ namespace MelraBex
                 // aspect, at most 2 listed aspects are applied.
                 int allowed = AspectRules.Maximum - (native ? 1 : 0);
                 desiredAspects = Data.Aspects.Where(name => AspectRules.IsEnabled(name) && (!native || native.name != name)).Select(BuffCatalog.FindBuffIndex).Where(index => index != BuffIndex.None).Distinct().Take(allowed).ToArray();
-                // Drop maintained tokens when the preset no longer allows them.
+                // Drop maintained tokens when the preset no longer allows them. The native
+                // equipment adds its own stack of its buff, so a token that matches it goes too.
                 foreach (var index in appliedAspects.ToArray())
-                    if (!desiredAspects.Contains(index)) { if (body.HasBuff(index)) { if (!native || index != native.buffIndex) body.RemoveBuff(index); } appliedAspects.Remove(index); }
+                    if (!desiredAspects.Contains(index)) { if (body.HasBuff(index)) body.RemoveBuff(index); appliedAspects.Remove(index); }
             }
             // Runs on every call, so any desired buff the body lost is added again.
             foreach (var index in desiredAspects)
