@@ -55,7 +55,11 @@ internal sealed class VisualEffects : MonoBehaviour
 
     private static void Track(Component clutter, bool particlesOnly)
     {
-        if (!clutter.GetComponent<VisualEffects>()) clutter.gameObject.AddComponent<VisualEffects>().particlesOnly = particlesOnly;
+        if (clutter.GetComponent<VisualEffects>()) return;
+        var effects = clutter.gameObject.AddComponent<VisualEffects>();
+        effects.particlesOnly = particlesOnly;
+        // Applies the setting at once, so new clutter never draws a frame while it is on.
+        effects.LateUpdate();
     }
 
     [HarmonyPatch(typeof(PickupDisplay), "Start")]
