@@ -17,7 +17,7 @@ public class FollowerTests
     private static string[] Hatch(int pets, params string[] then) => new[] { "run 2 seed=7", $"give p1 Syringe {pets}" }
         .Concat(Enumerable.Range(1, pets).SelectMany(i => new[] { $"use p1 egg{i}", "choose p1 0" })).Append("spawn e1 LemurianBody").Concat(then).ToArray();
 
-    private static bool Near(string who, string other, float meters) => Vector3.Distance(Body(who).corePosition, Body(other).corePosition) <= meters;
+    private static bool Near(string who, string other, float meters) => (Body(who).corePosition - Body(other).corePosition).magnitude <= meters;
     private static bool Alive(string who) => Session[who] && Body(who) is CharacterBody body && body.healthComponent.alive;
     private static Collider Collider(string who) => Body(who).GetComponent<Collider>();
 

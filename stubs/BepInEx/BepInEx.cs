@@ -58,8 +58,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public void LogInfo(object data) => Console.WriteLine($"[Info   : {SourceName}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning: {SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error  : {SourceName}] {data}");
     }
 }
 

@@ -64,7 +64,6 @@ namespace RoR2
     public static class EquipmentCatalog
     {
         internal static EquipmentDef[] equipmentDefs = Array.Empty<EquipmentDef>();
-        public static int equipmentCount => equipmentDefs.Length;
         public static EquipmentDef GetEquipmentDef(EquipmentIndex index) => (uint)index < (uint)equipmentDefs.Length ? equipmentDefs[(int)index] : null;
         public static EquipmentIndex FindEquipmentIndex(string name) => equipmentDefs.FirstOrDefault(def => def.name == name)?.equipmentIndex ?? EquipmentIndex.None;
     }
@@ -120,8 +119,6 @@ namespace RoR2
         public static readonly ResourceAvailability availability = new();
         public static List<EliteIndex> eliteList => eliteDefs.Select(def => def.eliteIndex).ToList();
         public static EliteDef GetEliteDef(EliteIndex index) => (uint)index < (uint)eliteDefs.Length ? eliteDefs[(int)index] : null;
-        /// <summary>The elite whose aspect equipment gives the buff, if any.</summary>
-        public static EliteDef FindByBuff(BuffIndex buff) => eliteDefs.FirstOrDefault(def => def.eliteEquipmentDef?.passiveBuffDef?.buffIndex == buff);
     }
 
     public class ArtifactDef : ScriptableObject
@@ -199,7 +196,6 @@ namespace RoR2.ExpansionManagement
     public static class ExpansionCatalog
     {
         internal static ExpansionDef[] expansionDefs = Array.Empty<ExpansionDef>();
-        public static IEnumerable<ExpansionDef> allExpansionDefs => expansionDefs;
         public static ExpansionDef FindByName(string name) => expansionDefs.FirstOrDefault(def => def.name == name);
     }
 }

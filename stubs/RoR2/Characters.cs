@@ -15,7 +15,6 @@ namespace RoR2
     public struct TeamMask
     {
         public byte a;
-        public static readonly TeamMask all = new() { a = 0b11111 };
         public static readonly TeamMask allButNeutral = new() { a = 0b11110 };
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && (a & (1 << (int)teamIndex)) != 0;
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0) a &= (byte)~(1 << (int)teamIndex); }
@@ -362,7 +361,6 @@ namespace RoR2
         private void OnDestroy() { if (body) Destroy(body.gameObject); }
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
 
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

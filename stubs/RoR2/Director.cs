@@ -247,7 +247,6 @@ namespace RoR2
     {
         internal static SceneDef[] sceneDefs = Array.Empty<SceneDef>();
         internal static SceneDef currentSceneDef;
-        public static IEnumerable<SceneDef> allSceneDefs => sceneDefs;
         public static SceneDef GetSceneDefForCurrentScene() => currentSceneDef;
         public static SceneDef FindSceneDef(string name) => sceneDefs.FirstOrDefault(def => def.cachedName == name);
     }

@@ -199,22 +199,17 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var coroutine in Coroutines.Where(c => c.Owner == owner)) coroutine.Done = true;
-        }
-
         /// <summary>Runs a coroutine to its end at once, nested coroutines and loads included.</summary>
         public static void RunToEnd(IEnumerator routine)
         {
             var coroutine = new Coroutine();
             coroutine.Frames.Push(routine);
-            while (!coroutine.Done) { coroutine.WaitUntil = 0; Step(coroutine); }
+            while (!coroutine.Done) Step(coroutine);
         }
 
         private static void Step(Coroutine coroutine)
         {
-            if (coroutine.Done || Time.time < coroutine.WaitUntil) return;
+            if (coroutine.Done) return;
             if (coroutine.Owner is not null && !coroutine.Owner) { coroutine.Done = true; return; }
             while (coroutine.Frames.Count > 0)
             {
@@ -227,7 +222,6 @@ namespace UnityEngine
                 {
                     case IEnumerator nested when nested is not IAsyncDone: coroutine.Frames.Push(nested); continue;
                     case IAsyncDone: continue;
-                    case WaitForSeconds wait: coroutine.WaitUntil = Time.time + wait.Seconds; return;
                     default: return;
                 }
             }

@@ -68,7 +68,6 @@ namespace UnityEngine.Networking
         {
             bytes = Enumerable.Range(0, 16).Select(i => i * 2 < text.Length ? Convert.ToByte(text.Substring(i * 2, Math.Min(2, text.Length - i * 2)), 16) : (byte)0).ToArray()
         };
-        public bool IsValid() => bytes != null && bytes.Any(b => b != 0);
         public bool Equals(NetworkHash128 other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is NetworkHash128 other && Equals(other);
         public override int GetHashCode() => ToString().GetHashCode();
@@ -95,9 +94,6 @@ namespace UnityEngine.Networking
         public void Write(byte value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
         public void Write(double value) => writer.Write(value);
-        public void Write(float value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
-        public void Write(string value) => writer.Write(value);
 
         /// <summary>UNET's variable-length unsigned integer: one byte up to 240, up to five above.</summary>
         public void WritePackedUInt32(uint value)
@@ -120,9 +116,6 @@ namespace UnityEngine.Networking
         public byte ReadByte() => reader.ReadByte();
         public bool ReadBoolean() => reader.ReadBoolean();
         public double ReadDouble() => reader.ReadDouble();
-        public float ReadSingle() => reader.ReadSingle();
-        public int ReadInt32() => reader.ReadInt32();
-        public string ReadString() => reader.ReadString();
 
         public uint ReadPackedUInt32()
         {

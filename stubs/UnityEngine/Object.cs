@@ -157,21 +157,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public sealed class Coroutine
     {
         internal readonly Stack<IEnumerator> Frames = new();
         internal MonoBehaviour Owner;
-        internal float WaitUntil;
         internal bool Done;
-    }
-
-    public sealed class WaitForSeconds
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
     public class Transform : Component, IEnumerable
@@ -181,12 +173,9 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
-        public Vector3 localPosition { get => position; set => position = value; }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform ? parentTransform.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -227,13 +216,5 @@ namespace UnityEngine
     {
         public readonly Type m_Type0;
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
-        public static void LogException(Exception exception) => Engine.Report(exception);
     }
 }

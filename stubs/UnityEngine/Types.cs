@@ -21,7 +21,6 @@ namespace UnityEngine
         public static Vector3 forward => new(0, 0, 1);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
@@ -57,17 +56,13 @@ namespace UnityEngine
         public static int RoundToInt(float value) => (int)MathF.Round(value, MidpointRounding.ToEven);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Min(int a, int b) => Math.Min(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
     }
 
     public static class Time
     {
         public static float fixedDeltaTime = 0.02f;
         public static float time { get; private set; }
-        public static float fixedTime => time;
         public static float unscaledTime { get; private set; }
-        public static float deltaTime => fixedDeltaTime;
         internal static void Advance() { time += fixedDeltaTime; unscaledTime += fixedDeltaTime; }
     }
 
@@ -95,7 +90,6 @@ namespace UnityEngine
         /// <summary>The maximum is excluded; an empty range gives the minimum.</summary>
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
-        public static float Range(float min, float max) => min + (max - min) * value;
     }
 
     public class Collider : Component
