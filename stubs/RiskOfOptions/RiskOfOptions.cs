@@ -48,7 +48,6 @@ namespace RiskOfOptions.OptionConfigs
         public delegate bool IsDisabledDelegate();
         public IsDisabledDelegate checkIfDisabled;
         public string name = "", description = "", category = "";
-        public bool restartRequired;
     }
 
     public class CheckBoxConfig : BaseOptionConfig { }

@@ -12,7 +12,6 @@ namespace RoR2
     public enum BuffIndex { None = -1 }
     public enum EliteIndex { None = -1 }
     public enum BodyIndex { None = -1 }
-    public enum MasterIndex { None = -1 }
 
     public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
     public enum ItemTag { Any, Damage, Healing, Utility, Scrap, WorldUnique, InteractableRelated, CannotCopy }
@@ -180,7 +179,6 @@ namespace RoR2
     public class NetworkSoundEventDef : ScriptableObject
     {
         public NetworkSoundEventIndex index;
-        public string eventName;
     }
 
     public enum NetworkSoundEventIndex { Invalid = -1 }

@@ -182,7 +182,6 @@ namespace RoR2.CharacterAI
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public TargetType moveTargetType;
-        public float minDistance, maxDistance = float.PositiveInfinity;
         public AISkillDriver nextHighPriorityOverride;
     }
 

@@ -26,7 +26,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationHandle(T result, AsyncOperationStatus status) { Result = result; Status = status; }
         public T Result { get; }
         public AsyncOperationStatus Status { get; }
-        public bool IsDone => true;
         public object Current => null;
         public bool MoveNext() => false;
         public void Reset() { }

@@ -28,7 +28,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj) => Engine.Destroy(obj);
-        public static void DestroyImmediate(Object obj) { Engine.Destroy(obj); Engine.FlushDestroyed(); }
         public static void DontDestroyOnLoad(Object obj)
         {
             var go = obj as GameObject ?? (obj as Component)?.gameObject;
