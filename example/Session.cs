@@ -39,37 +39,24 @@ public sealed class Session
     private readonly Dictionary<string, int> counters = new();
     private readonly Dictionary<GameObject, string> names = new();
     private StringWriter output;
-    private readonly string startup;
 
     /// <summary>The one session of this process; the first call loads the plug-in.</summary>
     public static Session Start() => instance ??= new Session();
 
     private Session()
     {
-        output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            var manager = new GameObject("BepInEx_Manager");
-            Object.DontDestroyOnLoad(manager);
-            manager.AddComponent<Plugin>();
-            var camera = new GameObject("Main Camera", typeof(AkAudioListener));
-            Object.DontDestroyOnLoad(camera);
-            RoR2Application.LoadContent();
-            SceneDirector.onSpawnInteractableServer += (_, spawned, _) => Name(spawned, Kind(spawned));
-            foreach (var pack in ContentManager.allLoadedContentPacks)
-                Console.WriteLine($"Content pack {pack.identifier} registered networked prefabs: " + string.Join(", ",
-                    pack.networkedObjectPrefabs.Select(prefab => $"{prefab.name} (asset id {prefab.GetComponent<NetworkIdentity>().assetId})")));
-            Console.WriteLine("Network mod list: " + string.Join(", ", RoR2.NetworkModCompatibilityHelper.networkModList));
-        }
-        finally { Console.SetOut(console); }
-        startup = output.ToString();
-        Console.Write(startup);
+        var manager = new GameObject("BepInEx_Manager");
+        Object.DontDestroyOnLoad(manager);
+        manager.AddComponent<Plugin>();
+        var camera = new GameObject("Main Camera", typeof(AkAudioListener));
+        Object.DontDestroyOnLoad(camera);
+        RoR2Application.LoadContent();
+        SceneDirector.onSpawnInteractableServer += (_, spawned, _) => Name(spawned, Kind(spawned));
+        foreach (var pack in ContentManager.allLoadedContentPacks)
+            Console.WriteLine($"Content pack {pack.identifier} registered networked prefabs: " + string.Join(", ",
+                pack.networkedObjectPrefabs.Select(prefab => $"{prefab.name} (asset id {prefab.GetComponent<NetworkIdentity>().assetId})")));
+        Console.WriteLine("Network mod list: " + string.Join(", ", RoR2.NetworkModCompatibilityHelper.networkModList));
     }
-
-    /// <summary>What the start printed: the plug-in's log and the registered content.</summary>
-    public string StartupOutput => startup;
 
     /// <summary>Runs one command line and returns what it printed.</summary>
     public string Execute(string line)
