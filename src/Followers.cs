@@ -23,7 +23,7 @@ internal static class Followers
     internal static bool IsAlliedMob(CharacterBody player, CharacterBody body) =>
         IsAlliedMob(body) && player.teamComponent && player.teamComponent.teamIndex == TeamIndex.Player;
 
-    private static CharacterBody? NearestPlayer(CharacterBody[] players, Vector3 position)
+    internal static CharacterBody? NearestPlayer(CharacterBody[] players, Vector3 position)
     {
         CharacterBody? nearest = null;
         float distance = float.PositiveInfinity;

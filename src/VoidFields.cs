@@ -1,4 +1,3 @@
-using System.Linq;
 using RoR2;
 using UnityEngine;
 
@@ -21,7 +20,7 @@ internal static class VoidFields
         if (players.Length == 0 || PetRegistry.State(master) != PetState.WithoutBody) return null;
         CharacterMaster? owner = master.minionOwnership.ownerMaster;
         CharacterBody? target = owner && owner.GetBody() is { healthComponent: { alive: true } } ownerBody ? ownerBody
-            : players.OrderBy(player => (player.corePosition - master.transform.position).sqrMagnitude).First();
-        return master.Respawn(target.corePosition + new Vector3(2f, 0f, 2f), Quaternion.identity);
+            : Followers.NearestPlayer(players, master.transform.position);
+        return master.Respawn(target!.corePosition + new Vector3(2f, 0f, 2f), Quaternion.identity);
     }
 }

@@ -192,7 +192,7 @@ namespace RoR2.CharacterAI
             public GameObject gameObject;
         }
 
-        public readonly Target leader = new(), currentEnemy = new();
+        public readonly Target leader = new();
         public AISkillDriver[] skillDrivers = System.Array.Empty<AISkillDriver>();
         public Navigation.MapNodeGroup.GraphType desiredSpawnNodeGraphType;
         public float aimVectorDampTime, aimVectorMaxSpeed;

@@ -77,7 +77,6 @@ namespace RoR2
         {
             public bool success;
             public GameObject spawnedInstance;
-            public DirectorSpawnRequest spawnRequest;
         }
 
         public GameObject prefab;
@@ -96,7 +95,6 @@ namespace RoR2
             NetworkServer.Spawn(instance);
             result.success = true;
             result.spawnedInstance = instance;
-            result.spawnRequest = directorSpawnRequest;
         }
     }
 
@@ -155,12 +153,10 @@ namespace RoR2
     public class DirectorSpawnRequest
     {
         public SpawnCard spawnCard;
-        public DirectorPlacementRule placementRule;
         public Xoroshiro128Plus rng;
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng)
         {
             this.spawnCard = spawnCard;
-            this.placementRule = placementRule;
             this.rng = rng;
         }
     }

@@ -29,7 +29,7 @@ namespace UnityEngine
         private sealed class State { internal bool Awoken, Enabled, Started; }
 
         /// <summary>Builds a prefab: an object outside the scene whose components run nothing.</summary>
-        public static GameObject Prefab(string name, params Type[] components) => new(name, true, components);
+        internal static GameObject Prefab(string name, params Type[] components) => new(name, true, components);
 
         public static void Report(Exception exception)
         {
@@ -153,7 +153,7 @@ namespace UnityEngine
         }
 
         /// <summary>Destroys every scene object not kept by DontDestroyOnLoad, as a scene change does.</summary>
-        public static void UnloadScene()
+        internal static void UnloadScene()
         {
             foreach (var g in Objects.ToArray())
                 if (g && g.InScene && !g.transform.parent && !g.persistent) Destroy(g);
@@ -200,7 +200,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs a coroutine to its end at once, nested coroutines and loads included.</summary>
-        public static void RunToEnd(IEnumerator routine)
+        internal static void RunToEnd(IEnumerator routine)
         {
             var coroutine = new Coroutine();
             coroutine.Frames.Push(routine);
@@ -247,7 +247,7 @@ namespace UnityEngine
         /// Copies a hierarchy with its components. Serialized fields are copied and references into
         /// the copied hierarchy point at the copies, as Unity's Instantiate does.
         /// </summary>
-        public static GameObject CloneTree(GameObject original, Transform parent, Vector3? position, Quaternion? rotation, string name, bool prefab)
+        internal static GameObject CloneTree(GameObject original, Transform parent, Vector3? position, Quaternion? rotation, string name, bool prefab)
         {
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             suspended++;
@@ -296,7 +296,7 @@ namespace UnityEngine
         {
             foreach (var field in FieldsOf(source.GetType()))
             {
-                var value = CopyValue(field.GetValue(source), field.FieldType, map, out bool copied);
+                var value = CopyValue(field.GetValue(source), map, out bool copied);
                 if (copied) field.SetValue(target, value);
             }
         }
@@ -312,7 +312,7 @@ namespace UnityEngine
             return SerializedFields[type] = list.ToArray();
         }
 
-        private static object CopyValue(object value, Type type, Dictionary<Object, Object> map, out bool copied)
+        private static object CopyValue(object value, Dictionary<Object, Object> map, out bool copied)
         {
             copied = true;
             switch (value)
@@ -322,18 +322,12 @@ namespace UnityEngine
                 case string or ValueType: return value;
                 case Array array:
                     var result = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
-                    for (int i = 0; i < array.Length; i++) result.SetValue(CopyValue(array.GetValue(i), null, map, out _), i);
+                    for (int i = 0; i < array.Length; i++) result.SetValue(CopyValue(array.GetValue(i), map, out _), i);
                     return result;
                 case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
                     var copy = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (var item in list) copy.Add(CopyValue(item, null, map, out _));
+                    foreach (var item in list) copy.Add(CopyValue(item, map, out _));
                     return copy;
-            }
-            if (value.GetType().IsDefined(typeof(SerializableAttribute), false))
-            {
-                var copy = Construct(value.GetType());
-                CopyFields(value, copy, map);
-                return copy;
             }
             copied = false;
             return null;
