@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
 using BepInEx.Configuration;
 using EntityStates;
 using EntityStates.ClayBoss;
@@ -39,6 +40,7 @@ public sealed class Session
     private readonly Dictionary<string, int> counters = new();
     private readonly Dictionary<GameObject, string> names = new();
     private StringWriter output;
+    private GameObject scoreboard;
 
     /// <summary>The one session of this process; the first call loads the plug-in.</summary>
     public static Session Start() => instance ??= new Session();
@@ -52,6 +54,7 @@ public sealed class Session
         Object.DontDestroyOnLoad(camera);
         RoR2Application.LoadContent();
         SceneDirector.onSpawnInteractableServer += (_, spawned, _) => Name(spawned, Kind(spawned));
+        Run.onRunDestroyGlobal += _ => Object.Destroy(scoreboard);
         foreach (var pack in ContentManager.allLoadedContentPacks)
             Console.WriteLine($"Content pack {pack.identifier} registered networked prefabs: " + string.Join(", ",
                 pack.networkedObjectPrefabs.Select(prefab => $"{prefab.name} (asset id {prefab.GetComponent<NetworkIdentity>().assetId})")));
@@ -100,13 +103,13 @@ public sealed class Session
             case "run": StartRun(args); break;
             case "stage": Need(0, 1, args); NextStage(args.FirstOrDefault()); break;
             case "spawn": Need(2, 4, args); Spawn(args); break;
-            case "give": Need(2, 3, args); Give(Body(args[0]), args[1], args.Length > 2 ? Int(args[2]) : 1); break;
+            case "give": Need(2, 4, args); Give(Body(args[0]), args[1], args.Skip(2).ToArray()); break;
             case "use": Need(2, 2, args); Use(args[0], args[1]); break;
             case "choose": Need(2, 2, args); Choose(args[0], Int(args[1])); break;
             case "boss": RunGoing(); BossGroup.DefeatTeleporterBoss(); Console.WriteLine("The teleporter boss group is defeated."); Frame(); break;
             case "hit": Need(3, 4, args); Hit(args); break;
             case "kill": Need(1, 2, args); Kill(args[0], args.Length > 1 ? args[1] : null); break;
-            case "suicide": Need(1, 2, args); Suicide(args[0], args.Length > 1 && Is(args[1], "voiddeath")); break;
+            case "suicide": Need(1, 2, args); Suicide(args[0], args.Length > 1 && (Is(args[1], "voiddeath") ? true : throw new CommandException($"Unknown kind of suicide {args[1]}."))); break;
             case "infest": Need(1, 1, args); Infest(args[0]); break;
             case "skill": Need(1, 1, args); Skill(args[0]); break;
             case "bump": Need(2, 2, args); Bump(args[0], args[1]); break;
@@ -126,7 +129,7 @@ public sealed class Session
 
     private static void Need(int min, int max, string[] args)
     {
-        if (args.Length < min || args.Length > max) throw new CommandException($"This command takes {(min == max ? min.ToString() : min + " to " + max)} arguments.");
+        if (args.Length < min || args.Length > max) throw new CommandException($"This command takes {(min == max ? min + (min == 1 ? " argument" : " arguments") : min + " to " + max + " arguments")}.");
     }
 
     private static bool Is(string text, string value) => string.Equals(text, value, StringComparison.OrdinalIgnoreCase);
@@ -315,12 +318,17 @@ public sealed class Session
         Frame();
     }
 
-    private void Give(CharacterBody body, string itemName, int count)
+    /// <summary>Gives permanent stacks, or temporary ones when the last word is "temporary".</summary>
+    private void Give(CharacterBody body, string itemName, string[] options)
     {
         var item = FindItem(itemName);
+        bool temporary = options.Length > 0 && Is(options[^1], "temporary");
+        if (options.Length > (temporary ? 2 : 1)) throw new CommandException($"Unknown give option {options[^1]}.");
+        int count = options.Length > (temporary ? 1 : 0) ? Int(options[0]) : 1;
         if (count < 1) throw new CommandException("The count is at least 1.");
-        body.inventory.GiveItemPermanent(item.itemIndex, count);
-        Console.WriteLine($"{NameOf(body)} picks up {count} {item.name} ({RoR2.Language.GetString(item.nameToken)}).");
+        if (temporary) body.inventory.GiveItemTemporary(item.itemIndex, count);
+        else body.inventory.GiveItemPermanent(item.itemIndex, count);
+        Console.WriteLine($"{NameOf(body)} picks up {count} {(temporary ? "temporary " : "")}{item.name} ({RoR2.Language.GetString(item.nameToken)}).");
         Frame();
     }
 
@@ -342,16 +350,17 @@ public sealed class Session
         }
         Console.WriteLine($"{player} uses {target}: \"{context}\".");
         interactor.AttemptInteraction(obj);
-        PrintPicker(body.master);
+        PrintPicker(body.master, obj);
         Frame();
     }
 
-    private static PickupPickerController OpenPicker(CharacterMaster master) => Object.FindObjectsOfType<PickupPickerController>()
-        .FirstOrDefault(picker => picker.panel && picker.GetComponent<NetworkUIPromptController>().currentParticipantMaster == master);
+    /// <summary>The picker the master has open, on the given object if one is named.</summary>
+    private static PickupPickerController OpenPicker(CharacterMaster master, GameObject on = null) => Object.FindObjectsOfType<PickupPickerController>()
+        .FirstOrDefault(picker => picker.panel && (!on || picker.gameObject == on) && picker.GetComponent<NetworkUIPromptController>().currentParticipantMaster == master);
 
-    private void PrintPicker(CharacterMaster master)
+    private void PrintPicker(CharacterMaster master, GameObject on = null)
     {
-        var picker = OpenPicker(master);
+        var picker = OpenPicker(master, on);
         if (!picker) return;
         var buttons = picker.panel.buttons;
         var interactor = master.GetBody().GetComponent<Interactor>();
@@ -476,7 +485,8 @@ public sealed class Session
         var option = Options.FirstOrDefault(o => o.Category == section && o.Name == key) ?? throw new CommandException($"There is no setting {section} / {key}.");
         var entry = option.ConfigEntry;
         object parsed;
-        try { parsed = TomlTypeConverter.ConvertToValue(value, entry.SettingType); }
+        // The options menu offers a choice setting only its values' names.
+        try { parsed = entry.SettingType.IsEnum && !Enum.GetNames(entry.SettingType).Any(name => Is(name, value)) ? throw new FormatException() : TomlTypeConverter.ConvertToValue(value, entry.SettingType); }
         catch (Exception) { throw new CommandException($"{value} is not a value of {section} / {key}."); }
         entry.BoxedValue = parsed;
         Console.WriteLine($"{section} / {key} = {entry.GetSerializedValue()}");
@@ -508,6 +518,9 @@ public sealed class Session
     private void Load(string path)
     {
         if (!File.Exists(path)) throw new CommandException($"There is no file {path}.");
+        // The file is read before the running run ends, so a file that is not a save leaves it going.
+        try { if (JsonSerializer.Deserialize<SaveFile>(File.ReadAllText(path), new JsonSerializerOptions { IncludeFields = true })?.runData == null) throw new JsonException(); }
+        catch (JsonException) { throw new CommandException($"{path} is not a save."); }
         if (Run.instance) Run.instance.EndRun();
         objects.Clear();
         names.Clear();
@@ -605,7 +618,15 @@ public sealed class Session
     private void Scoreboard()
     {
         RunGoing();
-        var scoreboard = Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/UI/ScoreboardPanel"));
+        // Like the game's HUD, the run keeps one scoreboard, shown while the command runs.
+        if (!scoreboard)
+        {
+            scoreboard = Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/UI/ScoreboardPanel"));
+            Object.DontDestroyOnLoad(scoreboard);
+        }
+        scoreboard.SetActive(true);
+        // A row switched on during the first frame starts, and counts, in the second.
+        Engine.RunFrame();
         Engine.RunFrame();
         foreach (Transform row in scoreboard.GetComponent<ScoreboardController>().container)
         {
@@ -614,8 +635,7 @@ public sealed class Session
             Console.WriteLine($"{strip.nameLabel.text}: icon {(strip.classIcon.texture ? strip.classIcon.texture.name : "none")}, items {strip.itemCountText.text}"
                 + (strip.moneyText.gameObject.activeSelf ? $", {strip.moneyText.text}" : ""));
         }
-        Object.Destroy(scoreboard);
-        Engine.FlushDestroyed();
+        scoreboard.SetActive(false);
     }
 
     private void End()
@@ -627,13 +647,11 @@ public sealed class Session
         panel.SetDisplayData(new GameEndReportPanelController.DisplayData { runReport = report, playerIndex = 0 });
         Engine.RunFrame();
         PrintReport(panel);
+        // Every other page in turn, then back to the first.
         int pages = panel.playerNavigationController.buttonAllocator.elements.Count;
-        if (pages > report.playerInfoCount)
+        for (int page = 1; pages > 1 && page <= pages; page++)
         {
-            panel.playerNavigationController.SubmitPageChange(report.playerInfoCount);
-            Engine.RunFrame();
-            PrintReport(panel);
-            panel.playerNavigationController.SubmitPageChange(0);
+            panel.playerNavigationController.SubmitPageChange(page % pages);
             Engine.RunFrame();
             PrintReport(panel);
         }

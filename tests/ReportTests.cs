@@ -18,6 +18,7 @@ public class ReportTests
             "spawn e3 GolemBody", "hit pet1 e1 100", "kill e1 pet1", "kill e2 pet1", "hit e3 pet1 50", "boss", "stage", "kill pet1", "scoreboard", "end");
         Assert.Contains("Team Lemurians: icon texDevotedLemurianIcon, items 2", output);
         Assert.Contains("Report page 1 of 3: Commando p1", output);
+        Assert.Contains("Report page 2 of 3: Commando p2", output);
         var page = output.Substring(output.IndexOf("Report page 3 of 3: Team Lemurians  (portrait texDevotedLemurianIcon)"));
         foreach (var row in new[] { "Damage dealt: 2,580", "Damage taken: 290", "Hits landed: 3", "Enemies killed: 2", "Elites killed: 1", "Bosses killed: 1",
             "Offerings: 1", "Hatched: 1", "Aspects earned: 1", "Most alive at once: 1", "Deaths: 1", "Survivors: 0", "Most stages survived by one pet: 1",
@@ -25,8 +26,9 @@ public class ReportTests
             Assert.Contains(row, page);
         Assert.Equal(16, page.Split('\n').TakeWhile(line => !line.Contains("items:")).Count(line => line.StartsWith("  ") && !line.StartsWith("  pages")));
         Assert.Contains("Report page 1 of 3: Commando p1", page);
-        Assert.Contains("Team Companions: icon texBeetleIcon, items 1",
-            Then("set Companions \"Companion species\" Beetle", "run 1 seed=7", "give p1 Syringe", "use p1 egg1", "choose p1 0", "scoreboard"));
+        // The run's one scoreboard keeps the species' portrait after the last companion died.
+        Assert.EndsWith("Team Companions: icon texBeetleIcon, items 1\n", Then("set Companions \"Companion species\" Beetle", "run 1 seed=7", "give p1 Syringe",
+            "use p1 egg1", "choose p1 0", "scoreboard", "kill pet1", "scoreboard"));
     }
 
     [Fact]
