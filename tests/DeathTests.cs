@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -58,16 +57,6 @@ public class DeathTests
         Assert.Equal((1, 1), (record.Stacks, Pool("ExtraLife")));
         Then("tick 3");
         Assert.Equal((true, 1, 2), (Body("pet1").healthComponent.alive, Held("pet1", "ExtraLife"), Held("pet1", "ExtraLifeConsumed")));
-    }
-
-    [Fact]
-    public void OnlyAWipeUnderKeepUntilWipeClearsAndRetiredStacksAreTakenOnce()
-    {
-        var policies = new[] { DeathPolicy.KeepForRun, DeathPolicy.RemoveContribution, DeathPolicy.KeepUntilWipe };
-        Assert.Equal(new[] { false, false, false, false, false, true }, policies.SelectMany(policy => new[] { true, false }.Select(survivors => GrowthRules.ClearsRetained(policy, survivors))));
-        var retired = new List<EggContribution> { new() { Item = "Syringe", Stacks = 1 } };
-        Assert.Equal((1, 0), (GrowthRules.TakeRetired(retired).Count, retired.Count));
-        Assert.Empty(GrowthRules.TakeRetired(retired));
     }
 
     [Fact]

@@ -19,21 +19,27 @@ public class EggTests
         Assert.Equal((1, 10, 10, 0), (Held("pet1", "Syringe"), Held("pet1", "BoostHp"), Held("pet1", "BoostDamage"), Held("pet1", "LemurianHarness")));
         Assert.Contains("  0. Soldier's Syringe [Pool ×1]", Then("use p1 egg2"));
         Assert.Contains("  0. Шприц солдата [Пул ×1]", Then("language ru", "use p1 egg2"));
-        Then("language en");
+        // The owner's second companion receives what the pool already holds.
+        Then("language en", "give p1 Hoof", "use p1 egg2", "choose p1 1");
+        Assert.Equal((1, 1), (Held("pet2", "Syringe"), Held("pet2", "Hoof")));
     }
 
     [Fact]
     public void EggOptionsOfferGreenAndRedItemsButNoBossTemporaryOrRestrictedOnes()
     {
-        Run("run 1 seed=7", "give p1 Feather", "give p1 Behemoth", "give p1 Knurl", "give p1 ArmorReductionOnHit", "give p1 AqueductAegis");
-        Master("p1").inventory.GiveItemTemporary(ItemCatalog.FindItemIndex("Crowbar"));
+        Run("run 1 seed=7", "give p1 Feather", "give p1 Behemoth", "give p1 Knurl", "give p1 ArmorReductionOnHit", "give p1 AqueductAegis",
+            "give p1 Crowbar", "give p1 Crowbar 1 temporary");
         string output = Then("use p1 egg1");
-        Assert.Contains("3 option(s)", output);
+        Assert.Contains("4 option(s)", output);
         Assert.Contains("0. Hopoo Feather", output);
         Assert.Contains("1. Brilliant Behemoth", output);
-        Assert.Contains("2. Crowbar [temporary]", output);
-        Assert.DoesNotContain("Pool ×1", Then("choose p1 2", "show"));
+        Assert.Contains("3. Crowbar [temporary]", output);
+        // The temporary stack can't be offered, and offering the permanent one keeps it.
+        Then("choose p1 3");
         Assert.Null(Session["pet1"]);
+        Then("choose p1 2");
+        var crowbar = ItemCatalog.FindItemIndex("Crowbar");
+        Assert.Equal((1, 0, 1), (Held("pet1", "Crowbar"), Held("p1", "Crowbar"), Master("p1").inventory.GetItemCountTemporary(crowbar)));
     }
 
     [Fact]

@@ -33,7 +33,8 @@ public class FollowerTests
         Then("move p2 -300 0 0", "kill p1", "tick 2");
         Assert.Equal(Body("p2").gameObject, Get<BaseAI>("pet1").leader.gameObject);
         Assert.True(Near("pet1", "p2", 20f));
-        Then("stage arena");
+        // The arena loads without a frame, so no follower tick has restored them yet.
+        RoR2.Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("arena"));
         Assert.False(Body("pet1") || Body("pet2"));
         Then("tick 1");
         Assert.True(Near("pet1", "p1", 3f) && Near("pet2", "p2", 3f));

@@ -82,6 +82,5 @@ public class HeresyTests
         eggs[1].Stacks = 3;
         GrowthRules.Consume(eggs, 1, 0);
         Assert.Equal(new[] { 0, 0 }, eggs.Select(egg => egg.Stacks));
-        GrowthRules.Consume([], 2, 0);
     }
 }

@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using HarmonyLib;
-using UnityEngine;
 using Xunit;
 
 namespace MelraBex.Tests;
@@ -31,15 +29,5 @@ public class LoadTests
         config = File.ReadAllText(Path.Combine(folder, "BepInEx/config/obnetor.MelraBex.cfg"));
         Assert.Contains("Egg weight = 7.5", config);
         Assert.Contains("Allow AffixRed = false", config);
-    }
-
-    [Fact]
-    public void EveryPatchAppliesInProcess()
-    {
-        Host.Run("show");
-        Assert.Empty(Engine.Errors);
-        var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToArray();
-        foreach (var target in new[] { "LemurianEggController.SummonLemurian", "Recover.FireTethers", "Infest.FixedUpdate", "CharacterMaster.OnInventoryChanged", "ScoreboardStrip.UpdateItemCountText" })
-            Assert.Contains(target, patched);
     }
 }

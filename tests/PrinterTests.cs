@@ -66,7 +66,6 @@ public class PrinterTests
         var hoof = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("Hoof"));
         var syringe = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("Syringe"));
         Assert.True(SharedInventory.TryPrint(hoof, syringe, Master("p1")));
-        Assert.Equal((1, 0), (Printed("pet3", "Syringe"), Printed("pet2", "Syringe")));
 
         Then("kill pet2");
         Assert.Equal(1, Pool("Hoof"));

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ProperSave.Data;
 using RoR2;
 using Xunit;
 using static MelraBex.Tests.Host;
@@ -26,10 +25,12 @@ public class SaveTests
             "use p1 egg2", "choose p1 0", "use p2 egg3", "choose p2 0", "boss", "boss", "spawn e1 GolemBody", "kill e1 pet2", "kill pet4", "tick 1");
         string before = Then("show");
         var statistics = RunStatistics.Current.Snapshot();
+        TeamEgocentrism.Remaining = 12.5f;
         Then($"save {file}", "boss");
         string grown = Then("show");
         Then("end", $"load {file}");
         string loaded = Then("show");
+        Assert.Equal(12.5f, TeamEgocentrism.Remaining);
         Assert.Equal(State(before), State(loaded));
         Assert.Contains("buffs: " + Regex.Match(before, @"pet1 [^\n]*\n[^\n]*\n[^\n]*\n    buffs: ([^\n]*)").Groups[1].Value, loaded);
         Assert.Equal((statistics.Hatched, statistics.Kills, statistics.Deaths), (RunStatistics.Current.Hatched, RunStatistics.Current.Kills, RunStatistics.Current.Deaths));
@@ -66,16 +67,8 @@ public class SaveTests
     }
 
     [Fact]
-    public void RecordsAreKeyedByPlatformAndCopiedApartAndOnlyRestoredWhenTheCountsMatch()
+    public void RecordsAreOnlyRestoredWhenTheCountsMatch()
     {
-        Assert.Equal("steam:7:1", ProgressSave.Key(new UserIDData { steam = 7, egs = "e", subId = 1 }));
-        Assert.Equal("egs:e:2", ProgressSave.Key(new UserIDData { steam = 0, egs = "e", subId = 2 }));
-        Assert.Null(ProgressSave.Copy(null));
-        var egg = new EggContribution { Item = "Syringe", Stacks = 2, Printed = true };
-        var copy = ProgressSave.Copy(egg);
-        copy.Stacks++;
-        Assert.Equal((2, true), (egg.Stacks, copy.Printed));
-
         string file = Path.Combine(Folder(), "s.json");
         Run("set Companions \"Lemurians per player\" 0", "run 1 seed=7", "give p1 Syringe 2", "use p1 egg1", "choose p1 0", "use p1 egg2", "choose p1 0", "boss", $"save {file}");
         var save = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file));

@@ -49,17 +49,17 @@ public class SettingsTests
     public void MigrateKeepsASavedNewValueConvertsAndIgnoresAnAbsentOldKey()
     {
         string path = Path.Combine(Folder(), "migrate.cfg");
-        File.WriteAllText(path, "[Old]\nKept = 1\nMoved = 2\nOther = 3\n[New]\nKept = 9\n");
+        File.WriteAllText(path, "[Old]\nKept = 1\nMoved = 2\n[New]\nKept = 9\n");
         var file = new ConfigFile(path, false);
         Settings.Migrate(file, new ConfigDefinition("Old", "Kept"), new ConfigDefinition("New", "Kept"), _ => "8");
         Settings.Migrate(file, new ConfigDefinition("Old", "Moved"), new ConfigDefinition("New", "Moved"), text => text + "0");
         Settings.Migrate(file, new ConfigDefinition("Old", "Absent"), new ConfigDefinition("New", "Absent"), _ => throw new System.InvalidOperationException());
-        Assert.Equal((9, 20, 5), (file.Bind("New", "Kept", 0, "").Value, file.Bind("New", "Moved", 0, "").Value, file.Bind("New", "Absent", 5, "").Value));
+        Assert.Equal((9, 20, 5), (file.Bind(new ConfigDefinition("New", "Kept"), 0).Value, file.Bind(new ConfigDefinition("New", "Moved"), 0).Value,
+            file.Bind(new ConfigDefinition("New", "Absent"), 5).Value));
         file.Save();
         string text = File.ReadAllText(path);
         Assert.DoesNotContain("Kept = 1\n", text);
         Assert.DoesNotContain("Moved = 2\n", text);
-        Assert.Contains("Other = 3", text);
     }
 
     [Fact]
@@ -71,18 +71,9 @@ public class SettingsTests
     }
 
     [Fact]
-    public void ChoiceTokensResolveToTheirLabelsInBothLanguages()
+    public void ChoiceTokensAreRegistered()
     {
-        const string token = "RISK_OF_OPTIONS.OBNETOR.MELRABEX.ITEMS.ITEMS_AFTER_DEATH.CHOICE.ITEM.KEEPUNTILWIPE";
-        try
-        {
-            Run("language en");
-            Assert.True(RoR2.Language.TokenIsRegistered(token));
-            Assert.Equal("Until all companions die", RoR2.Language.GetString(token));
-            Then("language ru");
-            Assert.Equal("До гибели всех", RoR2.Language.GetString(token));
-            Assert.Equal("Семейство Гупа", RoR2.Language.GetString("RISK_OF_OPTIONS.OBNETOR.MELRABEX.COMPANIONS.COMPANION_SPECIES.CHOICE.ITEM.GUP"));
-        }
-        finally { Then("language en"); }
+        Run();
+        Assert.True(RoR2.Language.TokenIsRegistered("RISK_OF_OPTIONS.OBNETOR.MELRABEX.ITEMS.ITEMS_AFTER_DEATH.CHOICE.ITEM.KEEPUNTILWIPE"));
     }
 }

@@ -209,9 +209,6 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue(configDefinition, out var existing)) return (ConfigEntry<T>)existing;
