@@ -400,7 +400,7 @@ public sealed class Session
             victim.healthComponent.TakeDamage(new DamageInfo
             {
                 damage = damage, attacker = attacker ? attacker.gameObject : null, inflictor = attacker ? attacker.gameObject : null,
-                position = victim.corePosition, damageType = kind == "" ? DamageType.Generic : DamageType.VoidDeath
+                damageType = kind == "" ? DamageType.Generic : DamageType.VoidDeath
             });
         else throw new CommandException($"Unknown kind of hit {kind}.");
         Console.WriteLine($"{args[1]} takes the hit: health {before:0.#} -> {victim.healthComponent.health:0.#}" + (victim.healthComponent.alive ? "." : ", and dies."));
@@ -414,7 +414,7 @@ public sealed class Session
         victim.healthComponent.TakeDamage(new DamageInfo
         {
             damage = victim.healthComponent.combinedHealth * 10f + 1f, attacker = attacker ? attacker.gameObject : null,
-            inflictor = attacker ? attacker.gameObject : null, position = victim.corePosition, damageType = DamageType.BypassArmor
+            inflictor = attacker ? attacker.gameObject : null, damageType = DamageType.BypassArmor
         });
         Console.WriteLine(victim.healthComponent.alive ? $"{victimName} survives with {victim.healthComponent.health:0.#} health." : $"{victimName} dies.");
         Frame();
@@ -565,7 +565,8 @@ public sealed class Session
             Console.WriteLine($"Ground: {ItemName(PickupCatalog.GetPickupDef(pickup.pickup.pickupIndex)?.itemIndex ?? ItemIndex.None)} at {pickup.transform.position} ({Rendering(pickup.gameObject)})");
         foreach (var money in Object.FindObjectsOfType<MoneyPickup>()) Console.WriteLine($"Ground: money pack at {money.transform.position} ({Rendering(money.gameObject)})");
         foreach (var effect in Object.FindObjectsOfType<EffectComponent>()) Console.WriteLine($"Effect: {Plain(effect.gameObject)} ({Rendering(effect.gameObject)})");
-        var open = objects.Where(pair => pair.Value && pair.Value.GetComponent<IInteractable>() != null).Select(pair => pair.Key + Describe(pair.Value)).ToArray();
+        var open = objects.Where(pair => pair.Value && pair.Value.GetComponent<IInteractable>() != null).Select(pair => pair.Key + Describe(pair.Value)
+            + $" [{pair.Value.GetComponentInChildren<Renderer>(true)?.sharedMaterials.FirstOrDefault()?.GetTexture(Shader.PropertyToID("_MainTex"))?.name}]").ToArray();
         Console.WriteLine("Interactables: " + (open.Length == 0 ? "none" : string.Join(", ", open)));
     }
 

@@ -53,7 +53,7 @@ public class DeathTests
         Assert.Equal((true, 2, 1), (Body("pet1").healthComponent.alive, Held("pet1", "ExtraLife"), Held("pet1", "ExtraLifeConsumed")));
 
         var body = Body("pet1");
-        body.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, position = body.corePosition, damageType = DamageType.BypassArmor });
+        body.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f, damageType = DamageType.BypassArmor });
         pet.OnDevotedBodyDead();
         Assert.Equal((1, 1), (record.Stacks, Pool("ExtraLife")));
         Then("tick 3");

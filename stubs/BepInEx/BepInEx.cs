@@ -198,8 +198,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
-        public ICollection<ConfigDefinition> Keys => entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {

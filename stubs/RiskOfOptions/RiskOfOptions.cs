@@ -47,13 +47,13 @@ namespace RiskOfOptions.OptionConfigs
     {
         public delegate bool IsDisabledDelegate();
         public IsDisabledDelegate checkIfDisabled;
-        public string name = "", description = "", category = "";
+        public string name = "";
     }
 
     public class CheckBoxConfig : BaseOptionConfig { }
     public class SliderConfig : BaseOptionConfig { public float min, max = 100f; public string formatString = "{0:0.##}"; }
     public class IntSliderConfig : BaseOptionConfig { public int min, max = 100; }
-    public class IntFieldConfig : BaseOptionConfig { public int Min = int.MinValue, Max = int.MaxValue; }
+    public class IntFieldConfig : BaseOptionConfig { public int Min = int.MinValue; }
 }
 
 namespace RiskOfOptions.Options
@@ -131,7 +131,10 @@ namespace RiskOfOptions.Options
 
 namespace RiskOfOptions.Components.Options
 {
-    /// <summary>A row of the options page: it shows its option's name, value and description, greyed while disabled.</summary>
+    /// <summary>
+    /// A row of the options page: it shows its option's name, value and description, greyed while
+    /// disabled; a name or description token that is not registered shows as it is.
+    /// </summary>
     public class ModSetting : MonoBehaviour
     {
         public BaseOption option;
@@ -140,12 +143,14 @@ namespace RiskOfOptions.Components.Options
         private void Start() => Refresh();
         private void Update() => Refresh();
 
+        private static string Text(string token) => Language.TokenIsRegistered(token) ? Language.GetString(token) : token;
+
         public void Refresh()
         {
             if (option == null) return;
-            nameLabel.text = Language.GetString(option.NameToken ?? option.Name);
+            nameLabel.text = Text(option.NameToken ?? option.Name);
             valueLabel.text = option.ValueText();
-            descriptionLabel.text = Language.GetString(option.DescriptionToken ?? "");
+            descriptionLabel.text = Text(option.DescriptionToken ?? "");
             GetComponent<Selectable>().interactable = option.GetConfig().checkIfDisabled?.Invoke() != true;
         }
     }

@@ -120,10 +120,7 @@ namespace RoR2
         public static EliteDef GetEliteDef(EliteIndex index) => (uint)index < (uint)eliteDefs.Length ? eliteDefs[(int)index] : null;
     }
 
-    public class ArtifactDef : ScriptableObject
-    {
-        public string nameToken;
-    }
+    public class ArtifactDef : ScriptableObject { }
 
     public struct PickupIndex : IEquatable<PickupIndex>
     {
@@ -186,10 +183,7 @@ namespace RoR2
 
 namespace RoR2.ExpansionManagement
 {
-    public class ExpansionDef : ScriptableObject
-    {
-        public string nameToken;
-    }
+    public class ExpansionDef : ScriptableObject { }
 
     public static class ExpansionCatalog
     {

@@ -75,7 +75,6 @@ namespace RoR2
     {
         public float damage;
         public GameObject attacker, inflictor;
-        public Vector3 position;
         public DamageTypeCombo damageType;
         public bool rejected;
     }
@@ -152,8 +151,7 @@ namespace RoR2
             if (!NetworkServer.active || !alive) return;
             TakeDamageProcess(new DamageInfo
             {
-                damage = combinedHealth, attacker = killerOverride, inflictor = inflictorOverride,
-                position = transform.position, damageType = damageType | DamageType.BypassArmor
+                damage = combinedHealth, attacker = killerOverride, inflictor = inflictorOverride, damageType = damageType | DamageType.BypassArmor
             });
         }
     }
@@ -167,7 +165,6 @@ namespace RoR2
         public class ItemBehavior : MonoBehaviour
         {
             public CharacterBody body;
-            public int stack;
         }
 
         private static readonly List<CharacterBody> instancesList = new();
@@ -177,13 +174,12 @@ namespace RoR2
         public string baseNameToken;
         public BodyFlags bodyFlags;
         public bool isFlying, isChampion;
-        public float baseMaxHealth = 100f, baseDamage = 12f;
+        public float baseMaxHealth = 100f;
         public Texture portraitIcon;
         public int goldReward = 15;
         /// <summary>The states the body's state machine enters when it dies and when it uses its special, if any.</summary>
         public string deathStateTypeName, specialStateTypeName;
         public float maxHealth { get; private set; }
-        public float damage { get; private set; }
         public CharacterMaster master { get; private set; }
         public Inventory inventory => master ? master.inventory : null;
         public HealthComponent healthComponent { get; private set; }
@@ -237,12 +233,11 @@ namespace RoR2
         public void RemoveBuff(BuffIndex buffIndex) { if (HasBuff(buffIndex)) { buffs[(int)buffIndex]--; UpdateAttachments(); } }
         public IEnumerable<BuffIndex> ActiveBuffs => Enumerable.Range(0, buffs.Length).Where(i => buffs[i] > 0).Select(i => (BuffIndex)i);
 
-        /// <summary>Health and damage grow by a tenth per BoostHp and BoostDamage stack.</summary>
+        /// <summary>Health grows by a tenth per BoostHp stack.</summary>
         public void RecalculateStats()
         {
             float oldMax = maxHealth;
             maxHealth = baseMaxHealth * (1f + 0.1f * Count(RoR2Content.Items.BoostHp));
-            damage = baseDamage * (1f + 0.1f * Count(RoR2Content.Items.BoostDamage));
             if (!healthComponent) return;
             if (maxHealth > oldMax && healthComponent.alive) healthComponent.health += maxHealth - oldMax;
             healthComponent.health = Math.Min(healthComponent.health, maxHealth);
@@ -265,7 +260,7 @@ namespace RoR2
             var sun = GetComponent<LunarSunBehavior>();
             int suns = Count(DLC1Content.Items.LunarSun);
             if (suns > 0 && !sun) sun = gameObject.AddComponent<LunarSunBehavior>();
-            if (sun) { sun.body = this; sun.stack = suns; if (suns == 0) Destroy(sun); }
+            if (sun) { sun.body = this; if (suns == 0) Destroy(sun); }
             UpdateAttachments();
         }
 
@@ -335,6 +330,7 @@ namespace RoR2
         public MinionOwnership minionOwnership { get; private set; }
         public PlayerCharacterMasterController playerCharacterMasterController { get; private set; }
         private CharacterBody body;
+        private float? keptHealthFraction;
 
         public TeamIndex teamIndex
         {
@@ -383,7 +379,7 @@ namespace RoR2
         public void SetBaseBodyHandlingConfig(object configSource, GameObject newBodyPrefab, bool replaceCurrent) => bodyPrefab = newBodyPrefab;
         public void PushBodyHandlingConfig(object configSource, GameObject newBodyPrefab, bool replaceCurrent) => bodyPrefab = newBodyPrefab;
 
-        /// <summary>Replaces the body with another one where it stands; the master stays.</summary>
+        /// <summary>Replaces the body with another one where it stands; the master stays. The new body starts at the old one's health fraction if asked.</summary>
         public void TransformBody(string bodyName, bool keepHealthFraction)
         {
             var prefab = BodyCatalog.FindBodyPrefab(bodyName);
@@ -391,11 +387,17 @@ namespace RoR2
             var old = body;
             bodyPrefab = prefab;
             var position = old ? old.transform.position : transform.position;
+            keptHealthFraction = keepHealthFraction && old ? old.healthComponent.healthFraction : null;
             if (old) Destroy(old.gameObject);
             SpawnBody(position, Quaternion.identity);
         }
 
-        public void OnBodyStart(CharacterBody body) => body.RecalculateStats();
+        public void OnBodyStart(CharacterBody body)
+        {
+            body.RecalculateStats();
+            if (keptHealthFraction is float fraction) body.healthComponent.health = fraction * body.healthComponent.fullHealth;
+            keptHealthFraction = null;
+        }
 
         public void OnBodyDestroyed(CharacterBody characterBody)
         {

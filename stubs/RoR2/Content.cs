@@ -47,6 +47,8 @@ namespace RoR2
         internal static DirectorCardCategorySelection InteractableSelection;
         internal static DirectorCard EggCard;
         private static readonly Dictionary<string, string> En = new(), Ru = new();
+        /// <summary>The "Hallowed" tier that a mod beside the game adds; the catalog numbers it after the game's own.</summary>
+        private const ItemTier Hallowed = (ItemTier)11;
 
         // name, tier, English, Russian, tags (s scrap, i interactable-related, c cannot copy, h hidden, k kept: cannot be removed), expansion
         private static readonly (string, ItemTier, string, string, string, string)[] Items =
@@ -92,6 +94,8 @@ namespace RoR2
             ("HalfAttackSpeedHalfCooldowns", ItemTier.Lunar, "Light Flux Pauldron", "Наплечник светового потока", "", "DLC1"),
             ("RepeatHeal", ItemTier.Lunar, "Corpsebloom", "Мертвоцвет", "", null),
             ("CritGlassesVoid", ItemTier.VoidTier1, "Lost Seer's Lenses", "Линзы потерянного провидца", "", "DLC1"),
+            ("ShatteringJustice", Hallowed, "Shattering Justice", "Сокрушающее правосудие", "", null),
+            ("HolyWater", Hallowed, "Holy Water", "Святая вода", "", null),
             ("BoostHp", ItemTier.NoTier, "Boost Health", "Прибавка здоровья", "hk", null),
             ("BoostDamage", ItemTier.NoTier, "Boost Damage", "Прибавка урона", "hk", null),
             ("ExtraLifeConsumed", ItemTier.NoTier, "Dio's Best Friend (Consumed)", "Лучший друг Дио (использован)", "ck", null),
@@ -190,7 +194,7 @@ namespace RoR2
         {
             var expansions = new[] { "DLC1", "DLC4" }.Select(name => Def<ExpansionDef>(name)).ToArray();
             ExpansionCatalog.expansionDefs = expansions;
-            foreach (ItemTier tier in Enum.GetValues(typeof(ItemTier))) { var def = Def<ItemTierDef>(tier + "Def"); def.tier = tier; ItemTierCatalog.tierDefs[tier] = def; }
+            foreach (var tier in Enum.GetValues<ItemTier>().Append(Hallowed)) { var def = Def<ItemTierDef>(tier == Hallowed ? "HallowedDef" : tier + "Def"); def.tier = tier; ItemTierCatalog.tierDefs[tier] = def; }
             BuildItems();
             BuildElites();
             PickupCatalog.Build();
@@ -324,10 +328,15 @@ namespace RoR2
             return prefab;
         }
 
+        /// <summary>A model under the parent: each renderer gets a material with a blank texture.</summary>
         private static GameObject Model(GameObject parent, string name, params Type[] renderers)
         {
             var model = Prefab(name, parent.transform, renderers);
-            foreach (var renderer in model.GetComponents<Renderer>()) renderer.sharedMaterials = new[] { new Material(name + "Material", "_MainTex", "_Color") };
+            foreach (var renderer in model.GetComponents<Renderer>())
+            {
+                renderer.sharedMaterials = new[] { new Material(name + "Material", "_MainTex", "_Color") };
+                renderer.sharedMaterials[0].SetTexture(Shader.PropertyToID("_MainTex"), new Texture2D(1, 1) { name = "tex" + name });
+            }
             return model;
         }
 
@@ -352,7 +361,8 @@ namespace RoR2
             var egg = Prefab("LemurianEgg", null, typeof(NetworkIdentity), typeof(PickupPickerController), typeof(LemurianEggController), typeof(Highlight));
             Model(egg, "mdlLemurianEgg", typeof(MeshRenderer));
             var picker = egg.GetComponent<PickupPickerController>();
-            picker.forceAllowedTiers = new[] { ItemTier.Tier1, ItemTier.Lunar, ItemTier.VoidTier1 }.Select(ItemTierCatalog.GetItemTierDef).ToArray();
+            // The Hallowed mod lets its tier be offered at eggs too.
+            picker.forceAllowedTiers = new[] { ItemTier.Tier1, ItemTier.Lunar, ItemTier.VoidTier1, Hallowed }.Select(ItemTierCatalog.GetItemTierDef).ToArray();
             picker.contextString = "LEMURIAN_EGG_CONTEXT";
             egg.GetComponent<LemurianEggController>().masterPrefab = MasterCatalog.FindMasterPrefab("DevotedLemurianMaster");
             Addressables.Assets["RoR2/CU8/LemurianEgg/LemurianEgg.prefab"] = egg;
@@ -490,11 +500,11 @@ namespace RoR2
                 Text(item.nameToken.Replace("_NAME", "_PICKUP"), item.tier switch
                 {
                     ItemTier.Tier1 => "A common item.", ItemTier.Tier2 => "An uncommon item.", ItemTier.Tier3 => "A legendary item.",
-                    ItemTier.Boss => "A boss item.", ItemTier.Lunar => "A lunar item.", _ => "A void item."
+                    ItemTier.Boss => "A boss item.", ItemTier.Lunar => "A lunar item.", Hallowed => "A hallowed item.", _ => "A void item."
                 }, item.tier switch
                 {
                     ItemTier.Tier1 => "Обычный предмет.", ItemTier.Tier2 => "Необычный предмет.", ItemTier.Tier3 => "Легендарный предмет.",
-                    ItemTier.Boss => "Предмет босса.", ItemTier.Lunar => "Лунный предмет.", _ => "Предмет пустоты."
+                    ItemTier.Boss => "Предмет босса.", ItemTier.Lunar => "Лунный предмет.", Hallowed => "Освящённый предмет.", _ => "Предмет пустоты."
                 });
             Text("LEMURIAN_EGG_CONTEXT", "Offer an item", "Поднести предмет");
             Text("DUPLICATOR_CONTEXT", "Print ({0})", "Печатать ({0})");

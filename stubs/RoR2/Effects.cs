@@ -80,7 +80,7 @@ namespace RoR2
             var owner = GetComponent<GenericOwnership>().ownerObject;
             foreach (var target in targets)
                 if (target && target.healthComponent)
-                    target.healthComponent.TakeDamage(new DamageInfo { attacker = owner, inflictor = gameObject, damage = 0.05f * target.healthComponent.fullHealth, position = target.transform.position });
+                    target.healthComponent.TakeDamage(new DamageInfo { attacker = owner, inflictor = gameObject, damage = 0.05f * target.healthComponent.fullHealth });
         }
 
         public void SearchForTargets(List<HurtBox> dest)
@@ -101,7 +101,6 @@ namespace RoR2.Orbs
     public class Orb
     {
         public HurtBox target;
-        public Vector3 origin;
         public virtual void OnArrival() { }
     }
 
@@ -116,7 +115,7 @@ namespace RoR2.Orbs
         public override void OnArrival()
         {
             if (target && target.healthComponent)
-                target.healthComponent.TakeDamage(new DamageInfo { damage = damageValue, attacker = attacker, position = target.transform.position });
+                target.healthComponent.TakeDamage(new DamageInfo { damage = damageValue, attacker = attacker });
         }
     }
 }
@@ -128,10 +127,7 @@ namespace RoR2.Projectile
     {
         public GameObject owner;
 
-        public void DealDamage(HealthComponent victim, float damage) => victim.TakeDamage(new DamageInfo
-        {
-            damage = damage, attacker = owner, inflictor = gameObject, position = transform.position
-        });
+        public void DealDamage(HealthComponent victim, float damage) => victim.TakeDamage(new DamageInfo { damage = damage, attacker = owner, inflictor = gameObject });
     }
 
     /// <summary>A zone lying on the ground that damages what stands in it.</summary>

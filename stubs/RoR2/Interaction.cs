@@ -22,16 +22,12 @@ namespace RoR2
     {
         public bool isRemoteOp;
 
-        /// <summary>Begins the first interaction of the object that is available to this interactor.</summary>
+        /// <summary>Begins every interaction of the object that is available to this interactor, each checked as its turn comes.</summary>
         public void AttemptInteraction(GameObject interactableObject)
         {
             if (!interactableObject) return;
             foreach (var interactable in interactableObject.GetComponents<IInteractable>())
-                if (interactable.GetInteractability(this) == Interactability.Available)
-                {
-                    interactable.OnInteractionBegin(this);
-                    return;
-                }
+                if (interactable.GetInteractability(this) == Interactability.Available) interactable.OnInteractionBegin(this);
         }
     }
 
@@ -304,8 +300,7 @@ namespace RoR2
     /// <summary>A pack of gold dropped by a killed monster.</summary>
     public class MoneyPickup : MonoBehaviour
     {
-        public int baseGoldReward = 25, goldReward;
-        private void Start() => goldReward = Run.instance ? Run.instance.GetDifficultyScaledCost(baseGoldReward) : baseGoldReward;
+        private void Start() { }
     }
 
     public static class PickupDropletController

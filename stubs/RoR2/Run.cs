@@ -108,13 +108,15 @@ namespace RoR2
         }
 
         /// <summary>
-        /// Replaces the scene: the masters of the player team stay and respawn their bodies, the
-        /// players at the start and their minions beside them, then the director populates.
+        /// Replaces the scene: the stopwatch stands still on an intermission stage, the masters of
+        /// the player team stay and respawn their bodies, the players at the start and their
+        /// minions beside them, then the director populates.
         /// </summary>
         public void LoadStage(SceneDef scene)
         {
             Engine.UnloadScene();
             SceneCatalog.currentSceneDef = scene;
+            isRunStopwatchPaused = scene.sceneType == SceneType.Intermission;
             new GameObject("Stage", typeof(NetworkIdentity)).AddComponent<Stage>().sceneDef = scene;
             var info = new GameObject("SceneInfo").AddComponent<SceneInfo>();
             info.groundNodes = ScriptableObject.CreateInstance<Navigation.NodeGraph>();
@@ -236,8 +238,7 @@ namespace RoR2
 
     public class GameOverController : NetworkBehaviour
     {
-        public RunReport runReport;
-        public void SetRunReport(RunReport newRunReport) => runReport = newRunReport;
+        public void SetRunReport(RunReport newRunReport) { }
     }
 
     /// <summary>A language's strings, loaded on demand; a token missing in one falls back to English, then to itself.</summary>
@@ -330,8 +331,7 @@ namespace RoR2.ContentManagement
 
     public class ProgressArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = value;
+        public void ReportProgress(float value) { }
     }
 
     public class LoadStaticContentAsyncArgs : ProgressArgs { }
@@ -359,11 +359,7 @@ namespace RoR2.ContentManagement
             var finish = new ParallelCoroutine();
             foreach (var provider in providers) finish.Add(provider.FinalizeAsync(new FinalizeAsyncArgs()));
             Engine.RunToEnd(finish);
-            foreach (var output in outputs)
-            {
-                packs.Add(output.output);
-                foreach (var prefab in output.output.networkedObjectPrefabs) ClientScene.RegisterPrefab(prefab);
-            }
+            packs.AddRange(outputs.Select(output => output.output));
         }
     }
 }

@@ -42,8 +42,6 @@ namespace UnityEngine.Networking
     public static class ClientScene
     {
         public static NetworkConnection readyConnection;
-        public static readonly Dictionary<NetworkHash128, GameObject> prefabs = new();
-        public static void RegisterPrefab(GameObject prefab) => prefabs[prefab.GetComponent<NetworkIdentity>().assetId] = prefab;
     }
 
     public struct NetworkInstanceId : IEquatable<NetworkInstanceId>

@@ -180,8 +180,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>The host has no graphics device.</summary>
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        /// <summary>The host is a player's machine: it renders with Vulkan.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Vulkan;
     }
 }
 
