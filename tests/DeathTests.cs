@@ -32,6 +32,13 @@ public class DeathTests
         Assert.Equal((0, 4), (Pool("LunarDagger"), RunStatistics.Current.ItemsLostOnDeath));
         Assert.Equal($"ScrapWhite@{first} LunarDagger@{second}", Ground());
 
+        Hatch("RemoveContribution", "ShatteringJustice", "ShatteringJustice");
+        second = Body("pet2").corePosition;
+        Then("kill pet1");
+        Assert.Equal("", Ground());
+        Then("set Items \"Drop - Hallowed\" true", "kill pet2");
+        Assert.Equal($"ShatteringJustice@{second}", Ground());
+
         Hatch("KeepUntilWipe", "Hoof");
         Then("kill pet1");
         Assert.Equal((1, 1), (Pool("Syringe"), Pool("Hoof")));

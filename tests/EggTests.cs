@@ -28,16 +28,17 @@ public class EggTests
     public void EggOptionsOfferGreenAndRedItemsButNoBossTemporaryOrRestrictedOnes()
     {
         Run("run 1 seed=7", "give p1 Feather", "give p1 Behemoth", "give p1 Knurl", "give p1 ArmorReductionOnHit", "give p1 AqueductAegis",
-            "give p1 Crowbar", "give p1 Crowbar 1 temporary");
+            "give p1 ShatteringJustice", "give p1 HolyWater", "give p1 Crowbar", "give p1 Crowbar 1 temporary");
         string output = Then("use p1 egg1");
-        Assert.Contains("4 option(s)", output);
+        Assert.Contains("5 option(s)", output);
         Assert.Contains("0. Hopoo Feather", output);
         Assert.Contains("1. Brilliant Behemoth", output);
-        Assert.Contains("3. Crowbar [temporary]", output);
+        Assert.Contains("2. Shattering Justice [Pool ×0] — Shattering Justice: A hallowed item.", output);
+        Assert.Contains("4. Crowbar [temporary]", output);
         // The temporary stack can't be offered, and offering the permanent one keeps it.
-        Then("choose p1 3");
+        Then("choose p1 4");
         Assert.Null(Session["pet1"]);
-        Then("choose p1 2");
+        Then("choose p1 3");
         var crowbar = ItemCatalog.FindItemIndex("Crowbar");
         Assert.Equal((1, 0, 1), (Held("pet1", "Crowbar"), Held("p1", "Crowbar"), Master("p1").inventory.GetItemCountTemporary(crowbar)));
     }

@@ -36,7 +36,7 @@ public class FollowerTests
         // The arena loads without a frame, so no follower tick has restored them yet.
         RoR2.Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("arena"));
         Assert.False(Body("pet1") || Body("pet2"));
-        Then("tick 1");
+        Then("tick 2");
         Assert.True(Near("pet1", "p1", 3f) && Near("pet2", "p2", 3f));
     }
 

@@ -25,7 +25,9 @@ public class GrowthTests
         Assert.Equal((1, 1, 10), (Held("pet2", "Syringe"), Held("pet2", "Hoof"), Held("pet2", "BoostHp")));
         Then("boss");
         Assert.Equal((1, 1, 2, 2, 20, 20), (Level("pet1"), Level("pet2"), Pool("Syringe"), Pool("Hoof"), Held("pet1", "BoostHp"), Held("pet2", "BoostHp")));
-        Then("boss");
+        // The Elder Lemurian keeps the health fraction of the body it replaces.
+        Then("hit none pet1 120", "boss");
+        Assert.Equal((900f, 1800f), (Body("pet1").healthComponent.health, Body("pet1").healthComponent.fullHealth));
         foreach (var pet in new[] { "pet1", "pet2" })
             Assert.Equal(("DevotedLemurianBruiserBody(Clone)", EquipmentIndex.None, 10), (Body(pet).name, Master(pet).inventory.currentEquipmentIndex, Held(pet, "BoostHp")));
 
@@ -39,9 +41,11 @@ public class GrowthTests
     [Fact]
     public void GrowthFollowsPresetIntervalModeAndCapAndSkipsTheDead()
     {
-        Hatch(["set Items \"Growth preset\" Tuned"], "Feather", "Syringe");
-        Assert.Contains("Pool: Feather ×1, LemurianHarness ×1, Syringe ×2\n", Then("boss", "show"));
-        Assert.Contains("Pool: Feather ×2, LemurianHarness ×1, Syringe ×3\n", Then("boss", "show"));
+        Hatch(["set Items \"Growth preset\" Tuned"], "Feather", "Syringe", "ShatteringJustice");
+        Assert.Contains("Pool: Feather ×1, LemurianHarness ×1, Syringe ×2, ShatteringJustice ×1\n", Then("boss", "show"));
+        Assert.Contains("Pool: Feather ×2, LemurianHarness ×1, Syringe ×3, ShatteringJustice ×1\n", Then("boss", "show"));
+        Then("boss");
+        Assert.Equal(2, Pool("ShatteringJustice"));
         Hatch(["set Items \"Growth preset\" Manual", "set Items \"Interval - White\" 0"], "Syringe");
         Assert.Contains("Pool: Syringe ×1,", Then("boss", "boss", "show"));
         Hatch(["set Items \"Stack awards\" PerItem"], "Syringe", "Syringe");

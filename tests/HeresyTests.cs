@@ -44,9 +44,8 @@ public class HeresyTests
             "use p1 egg1", "choose p1 0", "use p1 egg2", "choose p1 0", "use p1 egg3", "choose p1 0");
         Assert.Equal((2, 1), (Pool("Syringe"), Pool("LunarSun")));
 
-        RoR2.Run.instance.isRunStopwatchPaused = true;
-        Then("tick 61");
-        RoR2.Run.instance.isRunStopwatchPaused = false;
+        // The stopwatch stands still in the bazaar.
+        Then("stage bazaar", "tick 61", "stage");
         Assert.Equal((2, 1), (Pool("Syringe"), Pool("LunarSun")));
 
         Then("tick 59");

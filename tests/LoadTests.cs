@@ -11,7 +11,7 @@ public class LoadTests
     public void PluginLoadsPatchesRegistersContentAndJoinsTheModList()
     {
         var folder = Host.Folder();
-        string output = Host.Start(folder, "show");
+        string output = Host.Start(folder, "show", "run 1 seed=3", "show");
         Assert.Contains("MelraBex 0.2.15 loaded", output);
         Assert.Contains("Network mod list: obnetor.MelraBex;0.2.15", output);
         Assert.Contains("No run is going.", output);
@@ -19,6 +19,8 @@ public class LoadTests
         Assert.Equal(new[] { "MelraBexBossEgg", "MelraBexFlockDuplicator", "MelraBexFlockDuplicatorLarge", "MelraBexFlockDuplicatorMilitary", "MelraBexFlockDuplicatorWild" },
             ids.Select(id => id.Item1));
         Assert.Equal(5, ids.Select(id => id.Item2).Distinct().Count());
+        foreach (var texture in new[] { "golden1 [MelraBex Gold Chevron Shell]", "flock1 (Syringe) [MelraBex Teal Printer Stripes]", "egg1 [texmdlLemurianEgg]" })
+            Assert.Contains(texture, output);
         string config = File.ReadAllText(Path.Combine(folder, "BepInEx/config/obnetor.MelraBex.cfg"));
         foreach (var key in new[] { "[Eggs and drones]", "Companion species = Lemurian", "Allow AffixRed = true", "Allow AffixHaunted = true",
             "Aspects per companion = 6", "Interval - Lunar = 4", "Growth cap - Shaped Glass = 2", "Hide ground clutter = false" })

@@ -33,8 +33,8 @@ public class StageTests
         Assert.Equal(40, stages.Length);
         Assert.All(stages, line => Assert.InRange(Count(line, "egg") + Count(line, "golden"), 1, 3));
         Assert.All(stages, line => Assert.Equal((0, true, true), (Count(line, "drone"), Count(line, "golden") <= 1, Count(line, "flock") <= 1)));
-        Assert.Contains(stages, line => Count(line, "golden") == 1);
-        Assert.Contains(stages, line => Count(line, "flock") == 1);
+        // Each egg or printer rolls 10 % until one of its kind appears: this seed makes 14 golden eggs and 17 flock printers.
+        Assert.Equal((14, 17), (stages.Count(line => Count(line, "golden") == 1), stages.Count(line => Count(line, "flock") == 1)));
     }
 
     private static int DevotionHooks() => (typeof(BossGroup).GetField("onBossGroupDefeatedServer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as Delegate)
