@@ -25,9 +25,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -71,7 +69,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
@@ -87,8 +84,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -99,7 +94,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {TomlTypeConverter.ConvertToString(MinValue, typeof(T))} to {TomlTypeConverter.ConvertToString(MaxValue, typeof(T))}";
@@ -109,7 +104,7 @@ namespace BepInEx.Configuration
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) => AcceptableValues = acceptableValues;
+        public AcceptableValueList(params T[] acceptableValues) => AcceptableValues = acceptableValues;
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T typed && AcceptableValues.Contains(typed);
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.ConvertToString(v, typeof(T))));

@@ -48,10 +48,7 @@ namespace RoR2
         public static ItemTierDef GetItemTierDef(ItemTier tier) => tierDefs.TryGetValue(tier, out var def) ? def : null;
     }
 
-    public struct EquipmentLocation
-    {
-        public uint slot, set;
-    }
+    public struct EquipmentLocation { }
 
     public class EquipmentDef : ScriptableObject
     {

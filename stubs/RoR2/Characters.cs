@@ -68,7 +68,6 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType damageType) => new() { damageType = damageType };
         public static DamageTypeCombo operator |(DamageTypeCombo combo, DamageType damageType) => new() { damageType = combo.damageType | damageType };
         public static DamageType operator &(DamageTypeCombo combo, DamageType damageType) => combo.damageType & damageType;
-        public override string ToString() => damageType.ToString();
     }
 
     public class DamageInfo

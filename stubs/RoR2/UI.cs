@@ -206,16 +206,11 @@ namespace RoR2.UI
         public GameObject buttonPrefab;
         public RectTransform buttonContainer;
         public UIElementAllocator<MPButton> buttonAllocator;
-        public DisplayData displayData { get; private set; }
         public event Action<int> onPageChangeSubmitted;
 
         private void Awake() => buttonAllocator = new UIElementAllocator<MPButton>(buttonContainer, buttonPrefab);
 
-        public void SetDisplayData(DisplayData newDisplayData)
-        {
-            displayData = newDisplayData;
-            buttonAllocator.AllocateElements(newDisplayData.pageCount);
-        }
+        public void SetDisplayData(DisplayData newDisplayData) => buttonAllocator.AllocateElements(newDisplayData.pageCount);
 
         public void SubmitPageChange(int newPage) => onPageChangeSubmitted?.Invoke(newPage);
     }

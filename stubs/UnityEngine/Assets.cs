@@ -12,20 +12,17 @@ namespace UnityEngine.AddressableAssets
         /// <summary>Completes at once; a missing address fails with a null result.</summary>
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key) where T : Object =>
             Assets.TryGetValue(key as string ?? "", out var asset) && asset is T found
-                ? new AsyncOperationHandle<T>(found, AsyncOperationStatus.Succeeded)
-                : new AsyncOperationHandle<T>(null, AsyncOperationStatus.Failed);
+                ? new AsyncOperationHandle<T>(found)
+                : new AsyncOperationHandle<T>(null);
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<T> : IEnumerator, IAsyncDone
     {
-        public AsyncOperationHandle(T result, AsyncOperationStatus status) { Result = result; Status = status; }
+        public AsyncOperationHandle(T result) => Result = result;
         public T Result { get; }
-        public AsyncOperationStatus Status { get; }
         public object Current => null;
         public bool MoveNext() => false;
         public void Reset() { }

@@ -270,7 +270,7 @@ namespace UnityEngine
         private static GameObject Copy(GameObject original, Dictionary<Object, Object> map, bool prefab)
         {
             var types = original.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes;
-            var copy = new GameObject(original.name, prefab, types) { layer = original.layer, tag = original.tag };
+            var copy = new GameObject(original.name, prefab, types) { layer = original.layer };
             map[original] = copy;
             map[original.transform] = copy.transform;
             copy.transform.position = original.transform.position;

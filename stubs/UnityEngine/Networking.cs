@@ -44,17 +44,11 @@ namespace UnityEngine.Networking
         public static NetworkConnection readyConnection;
     }
 
-    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    public struct NetworkInstanceId
     {
         private readonly uint value;
         public NetworkInstanceId(uint value) => this.value = value;
         public uint Value => value;
-        public bool Equals(NetworkInstanceId other) => value == other.value;
-        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
-        public override int GetHashCode() => (int)value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.value == b.value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
-        public override string ToString() => value.ToString();
     }
 
     public struct NetworkHash128 : IEquatable<NetworkHash128>

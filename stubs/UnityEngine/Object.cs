@@ -59,7 +59,6 @@ namespace UnityEngine
         internal bool persistent;
         private bool active = true;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -77,7 +76,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool InScene => !transform.root.gameObject.isPrefab;
@@ -131,7 +129,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; } }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
@@ -173,7 +170,7 @@ namespace UnityEngine
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform ? parentTransform.root : this;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);

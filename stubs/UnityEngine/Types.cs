@@ -30,7 +30,7 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x, y, z, w;
+        public float w;
         public static Quaternion identity => new() { w = 1 };
     }
 
@@ -103,7 +103,6 @@ namespace UnityEngine
     public static class Physics
     {
         private static readonly HashSet<(int, int)> IgnoredPairs = new();
-        private static readonly HashSet<(int, int)> IgnoredLayers = new();
 
         private static (int, int) Key(Object a, Object b) =>
             a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
@@ -113,13 +112,8 @@ namespace UnityEngine
             else IgnoredPairs.Remove(Key(collider1, collider2));
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => IgnoredPairs.Contains(Key(collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            var key = (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
-            if (ignore) IgnoredLayers.Add(key);
-            else IgnoredLayers.Remove(key);
-        }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => IgnoredLayers.Contains((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+        /// <summary>The stand-in's layer collision matrix lets every layer collide.</summary>
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
     }
 
     public class Renderer : Component
