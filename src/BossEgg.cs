@@ -296,18 +296,23 @@ internal sealed class BossEgg : MonoBehaviour {
 		// The item is taken before the attempt and refunded below if nothing changed.
 		inventory.RemoveItemPermanent(item, 1);
 		var changed = false;
+		var threw = true;
 		try {
 			changed = target ? Companions.ReplaceBody(target, prefab) : Hatch(body, prefab);
 			if(changed && target) SharedInventory.Refresh();
+			threw = false;
 		} finally {
 			// If the target already has the new body, the conversion counts as done even when
-			// ReplaceBody failed or threw, so the item is not refunded.
+			// ReplaceBody failed or threw, so the item is not refunded. A throw skips the
+			// completion below, so the egg is closed here only then.
 			if(!changed && target && target.GetBody()?.bodyIndex == prefab.GetComponent<CharacterBody>().bodyIndex) {
 				changed = true;
-				picker.SetAvailable(false);
-				prompt.ClearParticipant();
-				operation.Finish();
-				NetworkServer.Destroy(gameObject);
+				if(threw) {
+					picker.SetAvailable(false);
+					prompt.ClearParticipant();
+					operation.Finish();
+					NetworkServer.Destroy(gameObject);
+				}
 			}
 			if(!changed && operation.Finish()) {
 				InteractionOperation.Refund(master, item, currentRun, transform.position);
