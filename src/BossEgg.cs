@@ -249,11 +249,11 @@ internal sealed class BossEgg : MonoBehaviour {
 		var master = prompt.currentParticipantMaster;
 		var body = master ? master.GetBody() : null;
 		if(operation.Pending || Plugin.BossLimit.Value == 0 || master != participant || !InteractionOperation.ValidParticipant(picker, body)) return;
-		var choose = encodedChoice < 0;
+		var companionChoice = encodedChoice < 0;
 		var choice = encodedChoice & int.MaxValue;
 		// The kind of choice must match the current step. This drops stale clicks made against an
 		// older option list.
-		if(choose == (selectedItem == RoR2.ItemIndex.None) || choice >= picker.options.Length || !picker.options[choice].available) return;
+		if(companionChoice == (selectedItem == RoR2.ItemIndex.None) || choice >= picker.options.Length || !picker.options[choice].available) return;
 		var pickup = picker.options[choice].pickup.pickupIndex;
 		var item = RoR2.PickupCatalog.GetPickupDef(pickup)?.itemIndex ?? RoR2.ItemIndex.None;
 		var prefab = FindForm(item);
@@ -263,7 +263,7 @@ internal sealed class BossEgg : MonoBehaviour {
 		}
 
 		var slots = OccupiedSlots(master);
-		if(choose) {
+		if(companionChoice) {
 			// Option indexes line up with targets because the options were built from targets in
 			// the same order.
 			if(item != selectedItem || choice >= targets.Length) return;

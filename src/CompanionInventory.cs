@@ -86,23 +86,23 @@ internal static class CompanionInventory {
 		var boss = BossEgg.IsBossBody(minion.GetComponent<RoR2.CharacterMaster>().bodyPrefab);
 		// Bonus BoostHp and BoostDamage stacks: 10 at levels 0 and 2, otherwise 20 + max(0, level
 		// - 3). For example, level 5 gives 22.
-		var health = level == 0 || level == 2 ? 10 : 20 + Math.Max(0, level - 3);
+		var bonus = level == 0 || level == 2 ? 10 : 20 + Math.Max(0, level - 3);
 
 		// With a change list and an established ledger only those items are checked. Otherwise
 		// pool items, ledger items and both boost items are all checked.
-		var removals = changed != null && !ledger.AdoptExisting ? changed : pool.itemAcquisitionOrder
+		var checkedItems = changed != null && !ledger.AdoptExisting ? changed : pool.itemAcquisitionOrder
 			.Concat(ledger.Applied.Keys.Select(RoR2.ItemCatalog.FindItemIndex))
 			.Append(RoR2.RoR2Content.Items.BoostHp.itemIndex)
 			.Append(RoR2.RoR2Content.Items.BoostDamage.itemIndex)
 			.Where(index => index != RoR2.ItemIndex.None)
 			.Distinct().ToArray();
-		foreach(var index in removals) {
+		foreach(var index in checkedItems) {
 			var itemName = RoR2.ItemCatalog.GetItemDef(index).name;
 			// Items the default copy filter rejects, and heresy items on boss forms, are expected
 			// at 0, so shared copies get removed.
 			var expected = RoR2.Inventory.defaultItemCopyFilterDelegate(index) && (!boss || !Heresy.IsHeresyItem(index))
 				? pool.GetItemCountPermanent(index) : 0;
-			if(index == RoR2.RoR2Content.Items.BoostHp.itemIndex || index == RoR2.RoR2Content.Items.BoostDamage.itemIndex) expected += health;
+			if(index == RoR2.RoR2Content.Items.BoostHp.itemIndex || index == RoR2.RoR2Content.Items.BoostDamage.itemIndex) expected += bonus;
 			ledger.Applied.TryGetValue(itemName, out var sharedCount);
 			// With no ledger entry while adopting, existing stacks up to the expected count count
 			// as shared. For example, expected 3 with 5 held gives shared 3, and nothing is given.

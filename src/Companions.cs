@@ -340,12 +340,12 @@ static class Companions
             if (!IsAlternateBody(body))
                 return true;
 
-            int n = devotedLemurianController.DevotedEvolutionLevel;
-            // This runs before the level-2 check. Since n is not 2, the stock level-3 evolution
+            int level = devotedLemurianController.DevotedEvolutionLevel;
+            // This runs before the level-2 check. Since the level is not 2, the stock level-3 evolution
             // still runs after the swap to GupBody.
-            if (n == 3 && body.name == "GeepBody")
+            if (level == 3 && body.name == "GeepBody")
                 Evolve(master, "GupBody");
-            if (n != 2)
+            if (level != 2)
                 return true;
 
             // At level 2 every alternate body loses its equipment and the stock evolution is

@@ -160,12 +160,12 @@ namespace MelraBex
                 // instead of hatching.
                 if (offering.Run != Run.instance || !donor || PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex != offering.Item) { Refund(__instance, offering); __instance.SetInteractabilityServer(true); return false; }
                 ItemIndex chosenItem = offering.Item;
-                DevotedLemurianController[] alive = SharedInventory.Minions
+                DevotedLemurianController[] owned = SharedInventory.Minions
                     .Where(minion => minion.GetComponent<CharacterMaster>().minionOwnership.ownerMaster == donor)
                     .ToArray();
-                DevotedLemurianController[] livingPets = alive
+                DevotedLemurianController[] livingPets = owned
                     .Where(minion => (minion.GetComponent<CharacterMaster>().GetBody()?.healthComponent.alive).GetValueOrDefault()).ToArray();
-                int occupied = alive.Select(minion => minion.GetComponent<CharacterMaster>()).Count(master => BossEgg.UsesPetSlot(master) && PetRules.OccupiesSlot(PetRegistry.State(master)));
+                int occupied = owned.Select(minion => minion.GetComponent<CharacterMaster>()).Count(master => BossEgg.UsesPetSlot(master) && PetRules.OccupiesSlot(PetRegistry.State(master)));
                 bool roomAtHatch = PetRules.HasRoom(Plugin.LemurLimit.Value, occupied, 0);
                 CharacterBody interactor = ___interactor ? ___interactor.GetComponent<CharacterBody>() : null;
                 // A normal hatch needs free room and the donor's own living body as the

@@ -28,9 +28,9 @@ internal static class GrowthRules {
         var candidates = contributions.Where(egg => egg.Stacks > 0 && !egg.Printed && !egg.Converted && egg.Bosses > 0 && egg.Bosses % interval == 0).OrderBy(egg => egg.LastAward);
         // A cap of zero or less means no limit. Room never goes negative: cap 10 with 8 current
         // stacks leaves 2, and with 12 current stacks leaves 0.
-        int Room = cap > 0 ? Math.Max(0, cap - currentStacks) : int.MaxValue;
+        int room = cap > 0 ? Math.Max(0, cap - currentStacks) : int.MaxValue;
         // PerItem mode awards at most one egg per call, and none when the room is 0.
-        return candidates.Take(mode == GrowthMode.PerItem ? Math.Min(1, Room) : Room);
+        return candidates.Take(mode == GrowthMode.PerItem ? Math.Min(1, room) : room);
     }
     internal static void Print(EggContribution payment, string output, List<EggContribution> ledger) {
         // Moves one stack from the payment into a printed entry. That entry is merged per item and

@@ -169,10 +169,10 @@ namespace MelraBex
                 // count already added in Collect.
                 if (!def) continue;
                 var category = Category(def.tier);
-                var limit = GrowthRules.Interval(preset.Value, category, Intervals[category].Value);
+                var interval = GrowthRules.Interval(preset.Value, category, Intervals[category].Value);
                 var cap = Caps.TryGetValue(def.name, out var entry) ? entry.Value : 0;
                 var owned = SharedInventory.Pool.GetItemCountPermanent(index);
-                foreach (var egg in GrowthRules.SelectAwards(group, limit, mode.Value, owned, cap))
+                foreach (var egg in GrowthRules.SelectAwards(group, interval, mode.Value, owned, cap))
                 {
                     SharedInventory.Mark(index);
                     egg.Stacks++;
@@ -181,7 +181,7 @@ namespace MelraBex
             }
         }
         [HarmonyPatch(typeof(DevotionInventoryController), nameof(DevotionInventoryController.ActivateAllDevotedEvolution))]
-        private static class EntireBoss
+        private static class BossGrowthBatch
         {
             private static void Prefix(out bool __state) => __state = BeginBatch();
             /// <summary>

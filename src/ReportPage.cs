@@ -139,15 +139,15 @@ namespace MelraBex
 
         void ShowStats()
         {
-            var s = report.Stats;
+            var stats = report.Stats;
             var companion = Companions.IsAlternateBody(report.Portrait);
             var rows = new[]
             {
-                ("Damage dealt", "Нанесено урона", s.DamageDealt), ("Damage taken", "Получено урона", s.DamageTaken),
-                ("Biggest hit", "Самый сильный удар", s.HighestHit), ("Hits landed", "Попадания", s.Hits),
-                ("Enemies killed", "Врагов убито", s.Kills), ("Elites killed", "Элиток убито", s.EliteKills), ("Bosses killed", "Боссов убито", s.BossKills), ("Offerings", "Подношения", s.Offerings), ("Hatched", "Вылупилось", s.Hatched), ("Aspects earned", "Получено аспектов", s.AspectsEarned),
-                ("Most alive at once", "Максимум живых одновременно", s.PeakAlive), ("Deaths", "Погибло", s.Deaths), ("Survivors", "Выжило к концу", report.Survivors),
-                ("Average time alive (sec.)", "Среднее время жизни (сек.)", s.AverageLifeSeconds), ("Most stages survived by one pet", "Рекорд выживания (этапы)", s.MostStagesSurvived), ("Item stacks lost on death", "Стаков потеряно при гибели", s.ItemsLostOnDeath)
+                ("Damage dealt", "Нанесено урона", stats.DamageDealt), ("Damage taken", "Получено урона", stats.DamageTaken),
+                ("Biggest hit", "Самый сильный удар", stats.HighestHit), ("Hits landed", "Попадания", stats.Hits),
+                ("Enemies killed", "Врагов убито", stats.Kills), ("Elites killed", "Элиток убито", stats.EliteKills), ("Bosses killed", "Боссов убито", stats.BossKills), ("Offerings", "Подношения", stats.Offerings), ("Hatched", "Вылупилось", stats.Hatched), ("Aspects earned", "Получено аспектов", stats.AspectsEarned),
+                ("Most alive at once", "Максимум живых одновременно", stats.PeakAlive), ("Deaths", "Погибло", stats.Deaths), ("Survivors", "Выжило к концу", report.Survivors),
+                ("Average time alive (sec.)", "Среднее время жизни (сек.)", stats.AverageLifeSeconds), ("Most stages survived by one pet", "Рекорд выживания (этапы)", stats.MostStagesSurvived), ("Item stacks lost on death", "Стаков потеряно при гибели", stats.ItemsLostOnDeath)
             };
             // The strip list is assumed to hold at least rows.Length entries after this call,
             // because it is indexed by row.

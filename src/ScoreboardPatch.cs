@@ -60,7 +60,7 @@ namespace MelraBex
             {
                 var masterField = AccessTools.Field(typeof(ScoreboardStrip), "master");
                 var isObject = AccessTools.Method(typeof(Object), "op_Implicit");
-                var hasLocalPool = AccessTools.Method(typeof(TeamInventoryRow.SharedPoolCount), nameof(HasCountSource));
+                var hasCountSource = AccessTools.Method(typeof(TeamInventoryRow.SharedPoolCount), nameof(HasCountSource));
                 var matcher = new CodeMatcher(instructions);
                 matcher.MatchStartForward(
                         new CodeMatch(instruction => instruction.LoadsField(masterField)),
@@ -72,7 +72,7 @@ namespace MelraBex
                 }
 
                 matcher
-                    .SetInstructionAndAdvance(new CodeInstruction(OpCodes.Call, hasLocalPool))
+                    .SetInstructionAndAdvance(new CodeInstruction(OpCodes.Call, hasCountSource))
                     .SetInstruction(new CodeInstruction(OpCodes.Nop));
                 return matcher.InstructionEnumeration();
             }

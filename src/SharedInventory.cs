@@ -375,10 +375,10 @@ namespace MelraBex
             // The harness count is not restored from the save because Flush always forces it to
             // one.
             var totals = saved.Items.Where(pair => pair.Key != CU8Content.Items.LemurianHarness.name).ToDictionary(pair => pair.Key, pair => pair.Value);
-            var egos = AllOfferings().ToArray();
+            var offerings = AllOfferings().ToArray();
             // Saved counts that the records cannot account for come back as retained entries and
             // are kept as retired stacks.
-            var retained = GrowthRules.ReconcileSavedTotals(egos, totals, out bool lossy);
+            var retained = GrowthRules.ReconcileSavedTotals(offerings, totals, out bool lossy);
             Retired.AddRange(retained);
             if (lossy) Plugin.Log("Reconciled saved pool counts with incomplete contribution records; unassigned stacks do not grow or drop.");
             RunStatistics.ObservePeak();
