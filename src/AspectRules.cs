@@ -42,7 +42,7 @@ namespace MelraBex {
                     "1 оставляет только штатный аспект. Каждое следующее значение разрешает ещё один аспект.",
                     entry => new IntSliderOption(entry, new IntSliderConfig { min = 1, max = total }),
                     null, null, "Аспектов на питомца",
-                    total == 1 ? new AcceptableValueList<int>(1) : (AcceptableValueBase)new AcceptableValueRange<int>(1, total));
+                    total == 1 ? new AcceptableValueList<int>(1) : new AcceptableValueRange<int>(1, total));
                 // Revision lets consumers see that any of these settings changed.
                 maximum.SettingChanged += (_, _) => Revision++;
 

@@ -66,9 +66,8 @@ namespace MelraBex
         {
             private static void Prefix(LemurianEggController __instance)
             {
-                Offering offering;
                 // An egg destroyed with a pending offering and no spawned pet refunds the item.
-                if (NetworkServer.active && Donors.TryGetValue(__instance, out offering) && !offering.Spawned) Refund(__instance, offering);
+                if (NetworkServer.active && Donors.TryGetValue(__instance, out var offering) && !offering.Spawned) Refund(__instance, offering);
             }
         }
 
@@ -118,10 +117,9 @@ namespace MelraBex
         {
             private static bool Prefix(LemurianEggController __instance)
             {
-                Offering offering;
                 // While an offering is pending the interactor cannot change, so the hatch still
                 // sees the donor.
-                return !Donors.TryGetValue(__instance, out offering);
+                return !Donors.TryGetValue(__instance, out _);
             }
         }
 
@@ -143,8 +141,7 @@ namespace MelraBex
             /// </summary>
             private static Exception Finalizer(LemurianEggController __instance, Exception __exception)
             {
-                Offering offering;
-                if (__exception == null || !NetworkServer.active || !Donors.TryGetValue(__instance, out offering)) return __exception;
+                if (__exception == null || !NetworkServer.active || !Donors.TryGetValue(__instance, out var offering)) return __exception;
                 SharedInventory.CancelHatch(offering.Spawned);
                 Refund(__instance, offering);
                 __instance.SetInteractabilityServer(true);
@@ -153,18 +150,16 @@ namespace MelraBex
 
             private static bool Prefix(LemurianEggController __instance, PickupIndex pickupIndex, Interactor ___interactor)
             {
-                Offering offering;
-                if (!NetworkServer.active || !Donors.TryGetValue(__instance, out offering)) return true;
+                if (!NetworkServer.active || !Donors.TryGetValue(__instance, out var offering)) return true;
                 CharacterMaster donor = offering.Owner;
                 // A changed run, a missing donor or a pickup other than the offered item refunds
                 // instead of hatching.
                 if (offering.Run != Run.instance || !donor || PickupCatalog.GetPickupDef(pickupIndex)?.itemIndex != offering.Item) { Refund(__instance, offering); __instance.SetInteractabilityServer(true); return false; }
-                ItemIndex chosenItem = offering.Item;
                 DevotedLemurianController[] owned = SharedInventory.Minions
                     .Where(minion => minion.GetComponent<CharacterMaster>().minionOwnership.ownerMaster == donor)
                     .ToArray();
                 DevotedLemurianController[] livingPets = owned
-                    .Where(minion => (minion.GetComponent<CharacterMaster>().GetBody()?.healthComponent.alive).GetValueOrDefault()).ToArray();
+                    .Where(minion => minion.GetComponent<CharacterMaster>().GetBody()?.healthComponent.alive == true).ToArray();
                 int occupied = owned.Select(minion => minion.GetComponent<CharacterMaster>()).Count(master => BossEgg.UsesPetSlot(master) && PetRules.OccupiesSlot(PetRegistry.State(master)));
                 bool roomAtHatch = PetRules.HasRoom(Plugin.LemurLimit.Value, occupied, 0);
                 CharacterBody interactor = ___interactor ? ___interactor.GetComponent<CharacterBody>() : null;
@@ -182,14 +177,14 @@ namespace MelraBex
                 SharedInventory.ForOwner(donor, true);
                 // The upper bound is exclusive, and livingPets is not empty at this point.
                 DevotedLemurianController recipient = livingPets[UnityEngine.Random.Range(0, livingPets.Length)];
-                LemurProgress.For(recipient).Data.Contributions.Add(new EggContribution { PetId = LemurProgress.For(recipient).Data.PetId, OwnerId = LemurProgress.For(recipient).Data.OwnerId, Item = ItemCatalog.GetItemDef(chosenItem).name, Stacks = 1 });
-                SharedInventory.Mark(chosenItem);
+                LemurProgress.For(recipient).Data.Contributions.Add(new EggContribution { PetId = LemurProgress.For(recipient).Data.PetId, OwnerId = LemurProgress.For(recipient).Data.OwnerId, Item = ItemCatalog.GetItemDef(offering.Item).name, Stacks = 1 });
+                SharedInventory.Mark(offering.Item);
                 // The entry is removed before the egg is destroyed, so the OnDestroy prefix finds
                 // nothing and does not refund a consumed item.
                 offering.Gate.Finish();
                 Donors.Remove(__instance);
                 RunStatistics.Current.Offerings++;
-                SharedInventory.Flush(); EggOverflow.AwardTeamExperience();
+                SharedInventory.Flush(); AwardTeamExperience();
 
                 GameObject effect = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/LemurianEggHatching");
                 if (effect) EffectManager.SpawnEffect(effect, new EffectData { origin = __instance.transform.position }, true);
@@ -200,15 +195,13 @@ namespace MelraBex
 
         internal static void RecordSpawn(LemurianEggController egg, CharacterMaster spawned)
         {
-            Offering offering;
-            if (spawned && Donors.TryGetValue(egg, out offering)) offering.Spawned = spawned;
+            if (spawned && Donors.TryGetValue(egg, out var offering)) offering.Spawned = spawned;
         }
 
         internal static void FinishHatch(GameObject obj)
         {
             LemurianEggController egg = obj.GetComponent<LemurianEggController>();
-            Offering offering;
-            if (Donors.TryGetValue(egg, out offering))
+            if (Donors.TryGetValue(egg, out var offering))
             {
                 // No spawned pet, no body or no registered ownership counts as a failed hatch and
                 // refunds.

@@ -129,8 +129,7 @@ namespace MelraBex
                         HGTextMeshProUGUI label = GetLabel(bossButtons[i]);
                         label.text = BossEgg.Label(___pickupOptions[i].pickup, i);
                         label.gameObject.SetActive(true);
-                        TooltipProvider tip;
-                        if (bossButtons[i].TryGetComponent(out tip))
+                        if (bossButtons[i].TryGetComponent(out TooltipProvider tip))
                         {
                             tip.overrideTitleText = label.text;
                             string form = BossEgg.FormName(___pickupOptions[i].pickup.pickupIndex);

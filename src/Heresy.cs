@@ -23,8 +23,7 @@ internal static class Heresy {
             MethodInfo replacement = AccessTools.Method(typeof(PreserveBossForm), nameof(TransformationTarget));
             foreach (var instruction in instructions) {
                 if (!instruction.Calls(target)) { yield return instruction; continue; }
-                var load = new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction).MoveBlocksFrom(instruction);
-                yield return load;
+                yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction).MoveBlocksFrom(instruction);
                 yield return new(OpCodes.Call, replacement);
             }
         }

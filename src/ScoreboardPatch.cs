@@ -60,7 +60,7 @@ namespace MelraBex
             {
                 var masterField = AccessTools.Field(typeof(ScoreboardStrip), "master");
                 var isObject = AccessTools.Method(typeof(Object), "op_Implicit");
-                var hasCountSource = AccessTools.Method(typeof(TeamInventoryRow.SharedPoolCount), nameof(HasCountSource));
+                var hasCountSource = AccessTools.Method(typeof(SharedPoolCount), nameof(HasCountSource));
                 var matcher = new CodeMatcher(instructions);
                 matcher.MatchStartForward(
                         new CodeMatch(instruction => instruction.LoadsField(masterField)),
@@ -85,10 +85,6 @@ namespace MelraBex
             {
                 return StripMaster(self) || self.gameObject.name == "MelraBexInventory" && StripInventory(self);
             }
-        }
-
-        public TeamInventoryRow()
-        {
         }
 
         private void Update()

@@ -110,7 +110,7 @@ namespace MelraBex
         private static bool IsRussian(string language)
         {
             return string.Equals(language, "ru", StringComparison.OrdinalIgnoreCase)
-                ? true : language?.StartsWith("ru-", StringComparison.OrdinalIgnoreCase) == true;
+                || language?.StartsWith("ru-", StringComparison.OrdinalIgnoreCase) == true;
         }
 
         internal static ConfigEntry<T> Bind<T>(
@@ -204,10 +204,8 @@ namespace MelraBex
         /// </summary>
         internal static void MigrateGroups(ConfigFile file)
         {
-            var sections = new[] { "Behavior and protection", "Elite aspects", "Item growth" };
-            for (var index = 0; index < sections.Length; index++)
+            foreach (var section in new[] { "Behavior and protection", "Elite aspects", "Item growth" })
             {
-                var section = sections[index];
                 var orphans = (Dictionary<ConfigDefinition, string>)OrphanedEntries.GetValue(file);
                 var target = section == "Item growth" ? Items : Pets;
                 // ToArray copies the keys first, because Migrate edits the same dictionary and

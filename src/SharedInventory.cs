@@ -130,12 +130,11 @@ namespace MelraBex
         {
             // Registration continues only on the server, for a minion bound to an owned controller
             // that the registry accepts.
-            if (NetworkServer.active &&
-                ControllerField.GetValue(minion) is DevotionInventoryController controller &&
-                OwnedControllers.Contains(controller) &&
-                PetRegistry.Register(minion, minion.GetComponent<CharacterMaster>()))
-            { }
-            else return false;
+            if (!NetworkServer.active ||
+                ControllerField.GetValue(minion) is not DevotionInventoryController controller ||
+                !OwnedControllers.Contains(controller) ||
+                !PetRegistry.Register(minion, minion.GetComponent<CharacterMaster>()))
+                return false;
             NewPets.Add(minion);
             Mark(LemurProgress.For(minion).GetOriginal(minion));
             return true;
@@ -331,7 +330,7 @@ namespace MelraBex
             Retired.Clear();
             if (saved.Retired != null) Retired.AddRange(saved.Retired);
             // Egocentrism state exists only in formats above 0.
-            TeamEgocentrism.Restore(saved.Format <= 0 ? (float?)null : saved.EgocentrismRemaining);
+            TeamEgocentrism.Restore(saved.Format <= 0 ? null : saved.EgocentrismRemaining);
             // Format 0 saves carry no retired records.
             if (saved.Format == 0 && saved.HadPool)
                 Plugin.Log("Legacy shared pool loaded. Contributions of previously dead pets are unavailable.");
