@@ -24,13 +24,13 @@ namespace MelraBex;
 /// second choice picks one.
 /// </summary>
 internal sealed class BossEgg : MonoBehaviour {
-	private static RoR2.InteractableSpawnCard stageEggCard;
+	private static InteractableSpawnCard stageEggCard;
 	private static Xoroshiro128Plus stageRng;
 	private static bool spawnedThisStage;
 
-	private RoR2.CharacterMaster participant;
-	private RoR2.ItemIndex selectedItem = RoR2.ItemIndex.None;
-	private RoR2.CharacterMaster[] targets = Array.Empty<RoR2.CharacterMaster>();
+	private CharacterMaster participant;
+	private ItemIndex selectedItem = ItemIndex.None;
+	private CharacterMaster[] targets = Array.Empty<CharacterMaster>();
 	private readonly OperationGate operation = new();
 
 	private static readonly Dictionary<string, string> Forms = new(StringComparer.Ordinal) {
@@ -151,11 +151,11 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// A boss form counts against the regular pet limit only when the BossesUsePetSlots setting is
 	/// on.
 	/// </summary>
-	internal static bool UsesPetSlot(RoR2.CharacterMaster master) =>
+	internal static bool UsesPetSlot(CharacterMaster master) =>
 		Plugin.BossesUsePetSlots.Value || !IsBossBody(master.bodyPrefab);
 
 	private static GameObject FindForm(ItemIndex index) {
-		var item = RoR2.ItemCatalog.GetItemDef(index);
+		var item = ItemCatalog.GetItemDef(index);
 		return item && item.tier == ItemTier.Boss && Forms.TryGetValue(item.name, out var body)
 			? BodyCatalog.FindBodyPrefab(body) : null;
 	}
@@ -177,8 +177,8 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// upgradeValue carries the target companion's netId. Zero marks a plain item option, and Label
 	/// and EncodeChoice tell the two steps apart by it.
 	/// </summary>
-	private static PickupPickerController.Option Option(RoR2.PickupIndex index, uint target = 0) => new() {
-		available = true, pickup = new RoR2.UniquePickup(index) { upgradeValue = (int)target }
+	private static PickupPickerController.Option Option(PickupIndex index, uint target = 0) => new() {
+		available = true, pickup = new UniquePickup(index) { upgradeValue = (int)target }
 	};
 
 	/// <summary>
@@ -187,17 +187,17 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// </summary>
 	private void ShowItems(PickupPickerController picker, CharacterBody body) {
 		participant = body ? body.master : null;
-		selectedItem = RoR2.ItemIndex.None;
-		targets = Array.Empty<RoR2.CharacterMaster>();
+		selectedItem = ItemIndex.None;
+		targets = Array.Empty<CharacterMaster>();
 		picker.SetOptionsServer(body && body.inventory
-			? body.inventory.itemAcquisitionOrder.Where(item => FindForm(item) && InteractionOperation.CanPay(body, item)).Select(item => RoR2.PickupCatalog.FindPickupIndex(item)).Where(pickup => pickup != PickupIndex.none).Select(pickup => Option(pickup)).ToArray()
+			? body.inventory.itemAcquisitionOrder.Where(item => FindForm(item) && InteractionOperation.CanPay(body, item)).Select(item => PickupCatalog.FindPickupIndex(item)).Where(pickup => pickup != PickupIndex.none).Select(pickup => Option(pickup)).ToArray()
 			: Array.Empty<PickupPickerController.Option>());
 	}
 
-	internal static string Label(RoR2.UniquePickup pickup, int index) {
+	internal static string Label(UniquePickup pickup, int index) {
 		if(pickup.upgradeValue != 0) {
 			var instance = Util.FindNetworkObject(new NetworkInstanceId((uint)pickup.upgradeValue));
-			var master = instance ? instance.GetComponent<RoR2.CharacterMaster>() : null;
+			var master = instance ? instance.GetComponent<CharacterMaster>() : null;
 			var body = master ? master.GetBody() : null;
 			// The percentage rounds up, so a living companion at 0.3% health shows 1%.
 			return body ? $"{index + 1}. {body.GetDisplayName()} ({Mathf.CeilToInt(body.healthComponent.healthFraction * 100)}%)" : Settings.Text($"Companion {index + 1}", $"Питомец {index + 1}");
@@ -205,13 +205,13 @@ internal sealed class BossEgg : MonoBehaviour {
 		return FormName(pickup.pickupIndex);
 	}
 
-	internal static string FormName(RoR2.PickupIndex pickup) {
-		var item = RoR2.PickupCatalog.GetPickupDef(pickup)?.itemIndex ?? RoR2.ItemIndex.None;
+	internal static string FormName(PickupIndex pickup) {
+		var item = PickupCatalog.GetPickupDef(pickup)?.itemIndex ?? ItemIndex.None;
 		var form = FindForm(item);
-		return form ? RoR2.Language.GetString(form.GetComponent<CharacterBody>().baseNameToken) : "";
+		return form ? Language.GetString(form.GetComponent<CharacterBody>().baseNameToken) : "";
 	}
 
-	private static bool Alive(RoR2.CharacterMaster master) {
+	private static bool Alive(CharacterMaster master) {
 		var body = master ? master.GetBody() : null;
 		return body && body.healthComponent && body.healthComponent.alive;
 	}
@@ -219,15 +219,15 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// <summary>
 	/// Ordered by netId, so the slot order is stable between calls.
 	/// </summary>
-	private static RoR2.CharacterMaster[] OccupiedSlots(RoR2.CharacterMaster owner) => SharedInventory.Minions
-		.Select(minion => minion.GetComponent<RoR2.CharacterMaster>())
+	private static CharacterMaster[] OccupiedSlots(CharacterMaster owner) => SharedInventory.Minions
+		.Select(minion => minion.GetComponent<CharacterMaster>())
 		.Where(master => master.minionOwnership.ownerMaster == owner && PetRules.OccupiesSlot(PetRegistry.State(master)))
 		.OrderBy(master => master.netId.Value).ToArray();
 
-	private static bool HasBossRoom(RoR2.CharacterMaster[] slots) =>
+	private static bool HasBossRoom(CharacterMaster[] slots) =>
 		PetRules.HasRoom(Plugin.BossLimit.Value, slots.Count(master => IsBossBody(master.bodyPrefab)), -1);
 
-	private static bool HasRoom(RoR2.CharacterMaster[] slots) =>
+	private static bool HasRoom(CharacterMaster[] slots) =>
 		HasBossRoom(slots) && (!Plugin.BossesUsePetSlots.Value ||
 			PetRules.HasRoom(Plugin.LemurLimit.Value, slots.Count(UsesPetSlot), 0));
 
@@ -235,7 +235,7 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// Living companions that may be converted. Non-boss ones qualify only while the boss limit has
 	/// room, since converting them adds a boss; bosses can always change form.
 	/// </summary>
-	private static IEnumerable<RoR2.CharacterMaster> Replacements(RoR2.CharacterMaster[] slots) {
+	private static IEnumerable<CharacterMaster> Replacements(CharacterMaster[] slots) {
 		var canPromote = HasBossRoom(slots);
 		return slots.Where(master => Alive(master) && (canPromote || IsBossBody(master.bodyPrefab)));
 	}
@@ -245,7 +245,7 @@ internal sealed class BossEgg : MonoBehaviour {
 	/// int.MaxValue gives index 2.
 	/// </summary>
 	private void Select(PickupPickerController picker, int encodedChoice) {
-		var prompt = GetComponent<RoR2.NetworkUIPromptController>();
+		var prompt = GetComponent<NetworkUIPromptController>();
 		var master = prompt.currentParticipantMaster;
 		var body = master ? master.GetBody() : null;
 		if(operation.Pending || Plugin.BossLimit.Value == 0 || master != participant || !InteractionOperation.ValidParticipant(picker, body)) return;
@@ -253,9 +253,9 @@ internal sealed class BossEgg : MonoBehaviour {
 		var choice = encodedChoice & int.MaxValue;
 		// The kind of choice must match the current step. This drops stale clicks made against an
 		// older option list.
-		if(companionChoice == (selectedItem == RoR2.ItemIndex.None) || choice >= picker.options.Length || !picker.options[choice].available) return;
+		if(companionChoice == (selectedItem == ItemIndex.None) || choice >= picker.options.Length || !picker.options[choice].available) return;
 		var pickup = picker.options[choice].pickup.pickupIndex;
-		var item = RoR2.PickupCatalog.GetPickupDef(pickup)?.itemIndex ?? RoR2.ItemIndex.None;
+		var item = PickupCatalog.GetPickupDef(pickup)?.itemIndex ?? ItemIndex.None;
 		var prefab = FindForm(item);
 		if(!prefab || !InteractionOperation.CanPay(body, item)) {
 			ShowItems(picker, body);
@@ -287,7 +287,7 @@ internal sealed class BossEgg : MonoBehaviour {
 	}
 
 	private void Complete(PickupPickerController picker, NetworkUIPromptController prompt,
-			CharacterBody body, ItemIndex item, GameObject prefab, RoR2.CharacterMaster target) {
+			CharacterBody body, ItemIndex item, GameObject prefab, CharacterMaster target) {
 		var inventory = body.inventory;
 		// The gate keeps a second Complete from starting while one is in progress.
 		if(!operation.TryBegin()) return;
@@ -343,8 +343,8 @@ internal sealed class BossEgg : MonoBehaviour {
 		var hatched = false;
 		try {
 			if(!master.GetBody() || !master.TryGetComponent<DevotedLemurianController>(out var minion)) return false;
-		var controller = SharedInventory.ForOwner(owner.master, true);
-		minion.InitializeDevotedLemurian(RoR2.ItemIndex.None, controller);
+			var controller = SharedInventory.ForOwner(owner.master, true);
+			minion.InitializeDevotedLemurian(ItemIndex.None, controller);
 			if(!PetRegistry.Owns(master)) return false;
 			SharedInventory.Flush();
 			RunStatistics.RecordHatch(minion);
@@ -366,7 +366,7 @@ internal sealed class BossEgg : MonoBehaviour {
 
 	[HarmonyPatch(typeof(PickupPickerController), nameof(PickupPickerController.SetOptionsFromInteractor))]
 	private static class Options {
-		private static bool Prefix(PickupPickerController __instance, RoR2.Interactor activator) {
+		private static bool Prefix(PickupPickerController __instance, Interactor activator) {
 			if(!NetworkServer.active || !__instance.TryGetComponent<BossEgg>(out var egg)) return true;
 			egg.ShowItems(__instance, activator.GetComponent<CharacterBody>());
 			return false;

@@ -18,11 +18,11 @@ internal static class CompanionInventory {
 	/// A weak table ties each ledger's lifetime to its companion, so no removal is needed.
 	/// </summary>
 	private static readonly ConditionalWeakTable<DevotedLemurianController, Ledger> Ledgers = new();
-	private static readonly Action<RoR2.DevotionInventoryController, DevotedLemurianController> Evolve =
-		AccessTools.MethodDelegate<Action<RoR2.DevotionInventoryController, DevotedLemurianController>>(
-			AccessTools.Method(typeof(RoR2.DevotionInventoryController), "EvolveDevotedLumerian"));
+	private static readonly Action<DevotionInventoryController, DevotedLemurianController> Evolve =
+		AccessTools.MethodDelegate<Action<DevotionInventoryController, DevotedLemurianController>>(
+			AccessTools.Method(typeof(DevotionInventoryController), "EvolveDevotedLumerian"));
 	private static readonly AccessTools.FieldRef<NetworkSoundEventDef> EvolutionSound =
-		AccessTools.StaticFieldRefAccess<NetworkSoundEventDef>(AccessTools.Field(typeof(RoR2.DevotionInventoryController), "activationSoundEventDef"));
+		AccessTools.StaticFieldRefAccess<NetworkSoundEventDef>(AccessTools.Field(typeof(DevotionInventoryController), "activationSoundEventDef"));
 
 	private sealed class Ledger {
 		internal bool Restoring;
@@ -57,20 +57,20 @@ internal static class CompanionInventory {
 		SharedInventory.Refresh();
 	}
 
-	internal static bool SpendSharedRevival(DevotedLemurianController minion, RoR2.ItemIndex item) {
+	internal static bool SpendSharedRevival(DevotedLemurianController minion, ItemIndex item) {
 		var ledger = For(minion);
-		var name = RoR2.ItemCatalog.GetItemDef(item).name;
+		var name = ItemCatalog.GetItemDef(item).name;
 		if(!ledger.Applied.TryGetValue(name, out var count) || count <= 0) return false;
 		// Counts only when the companion holds fewer than the ledger says, meaning a shared copy
 		// was consumed.
-		if(minion.GetComponent<RoR2.CharacterMaster>().inventory.GetItemCountPermanent(item) >= count) return false;
+		if(minion.GetComponent<CharacterMaster>().inventory.GetItemCountPermanent(item) >= count) return false;
 		// Lowering the ledger makes the next Sync grant the copy again while the pool count is
 		// unchanged.
 		ledger.Applied[name] = count - 1;
 		return true;
 	}
 
-	internal static void Advance(RoR2.DevotionInventoryController controller, DevotedLemurianController minion,
+	internal static void Advance(DevotionInventoryController controller, DevotedLemurianController minion,
 			CharacterBody body) {
 		var sound = EvolutionSound();
 		if(sound) EffectManager.SimpleSoundEffect(sound.index, body.transform.position, true);
@@ -78,12 +78,12 @@ internal static class CompanionInventory {
 		Evolve(controller, minion);
 	}
 
-	internal static void Sync(DevotedLemurianController minion, RoR2.Inventory pool, RoR2.ItemIndex[] changed = null) {
+	internal static void Sync(DevotedLemurianController minion, Inventory pool, ItemIndex[] changed = null) {
 		var ledger = For(minion);
-		var inventory = minion.GetComponent<RoR2.CharacterMaster>().inventory;
+		var inventory = minion.GetComponent<CharacterMaster>().inventory;
 		if(ledger.Restoring || !inventory) return;
 		var level = minion.DevotedEvolutionLevel;
-		var boss = BossEgg.IsBossBody(minion.GetComponent<RoR2.CharacterMaster>().bodyPrefab);
+		var boss = BossEgg.IsBossBody(minion.GetComponent<CharacterMaster>().bodyPrefab);
 		// Bonus BoostHp and BoostDamage stacks: 10 at levels 0 and 2, otherwise 20 + max(0, level
 		// - 3). For example, level 5 gives 22.
 		var bonus = level == 0 || level == 2 ? 10 : 20 + Math.Max(0, level - 3);
@@ -91,18 +91,18 @@ internal static class CompanionInventory {
 		// With a change list and an established ledger only those items are checked. Otherwise
 		// pool items, ledger items and both boost items are all checked.
 		var checkedItems = changed != null && !ledger.AdoptExisting ? changed : pool.itemAcquisitionOrder
-			.Concat(ledger.Applied.Keys.Select(RoR2.ItemCatalog.FindItemIndex))
-			.Append(RoR2.RoR2Content.Items.BoostHp.itemIndex)
-			.Append(RoR2.RoR2Content.Items.BoostDamage.itemIndex)
-			.Where(index => index != RoR2.ItemIndex.None)
+			.Concat(ledger.Applied.Keys.Select(ItemCatalog.FindItemIndex))
+			.Append(RoR2Content.Items.BoostHp.itemIndex)
+			.Append(RoR2Content.Items.BoostDamage.itemIndex)
+			.Where(index => index != ItemIndex.None)
 			.Distinct().ToArray();
 		foreach(var index in checkedItems) {
-			var itemName = RoR2.ItemCatalog.GetItemDef(index).name;
+			var itemName = ItemCatalog.GetItemDef(index).name;
 			// Items the default copy filter rejects, and heresy items on boss forms, are expected
 			// at 0, so shared copies get removed.
-			var expected = RoR2.Inventory.defaultItemCopyFilterDelegate(index) && (!boss || !Heresy.IsHeresyItem(index))
+			var expected = Inventory.defaultItemCopyFilterDelegate(index) && (!boss || !Heresy.IsHeresyItem(index))
 				? pool.GetItemCountPermanent(index) : 0;
-			if(index == RoR2.RoR2Content.Items.BoostHp.itemIndex || index == RoR2.RoR2Content.Items.BoostDamage.itemIndex) expected += bonus;
+			if(index == RoR2Content.Items.BoostHp.itemIndex || index == RoR2Content.Items.BoostDamage.itemIndex) expected += bonus;
 			ledger.Applied.TryGetValue(itemName, out var sharedCount);
 			// With no ledger entry while adopting, existing stacks up to the expected count count
 			// as shared. For example, expected 3 with 5 held gives shared 3, and nothing is given.

@@ -23,7 +23,7 @@ internal sealed class ConditionalRows : MonoBehaviour
     [HarmonyPatch]
     private static class AddVisibility
     {
-        private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             // Only these two option types get conditional rows.
             yield return AccessTools.DeclaredMethod(typeof(IntSliderOption), "CreateOptionGameObject");

@@ -42,7 +42,7 @@ namespace MelraBex
         /// <summary>
         /// False outside a run. WithoutArtifact bypasses the Devotion artifact check.
         /// </summary>
-        internal static bool Active => RoR2.Run.instance
+        internal static bool Active => Run.instance
             && RunArtifactManager.instance
             && (WithoutArtifact.Value || RunArtifactManager.instance.IsArtifactEnabled(CU8Content.Artifacts.Devotion));
 
@@ -158,7 +158,7 @@ namespace MelraBex
             PlayerAllyCollision.Tick();
             // Collision handling runs on every machine. Everything below runs only on the server
             // during a run, and is skipped while a save is loading.
-            if (!NetworkServer.active || !RoR2.Run.instance || Loading.IsLoading)
+            if (!NetworkServer.active || !Run.instance || Loading.IsLoading)
                 return;
 
             TeamEgocentrism.Tick(Time.fixedDeltaTime);
@@ -349,17 +349,17 @@ namespace MelraBex
                 if (!minionMaster.TryGetComponent(out DevotedLemurianController minion))
                     return;
                 CompanionInventory.BeginRestore(minion);
-                __result = Finish(__result, minion, RoR2.Run.instance);
+                __result = Finish(__result, minion, Run.instance);
             }
 
             static System.Collections.IEnumerator Finish(System.Collections.IEnumerator original,
-                DevotedLemurianController minion, RoR2.Run run)
+                DevotedLemurianController minion, Run run)
             {
                 while (original.MoveNext())
                     yield return original.Current;
                 // The run can end or change while the coroutine is suspended. The restore is
                 // finished only if the minion still exists and the same run is still active.
-                if (minion && run && RoR2.Run.instance == run)
+                if (minion && run && Run.instance == run)
                     CompanionInventory.FinishRestore(minion);
             }
         }

@@ -30,7 +30,7 @@ internal sealed class SpecialInteractableContent : IContentPackProvider
 
     public string identifier => "obnetor.MelraBex";
 
-       internal static void Install() =>
+    internal static void Install() =>
         ContentManager.collectContentPackProviders += add => add(new SpecialInteractableContent());
 
     public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
