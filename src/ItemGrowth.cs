@@ -96,7 +96,7 @@ namespace MelraBex
         /// a hand-edited file can go higher.
         /// </summary>
         private static ConfigEntry<int> AddNumber(ConfigFile config, string name, int value, string english, string russian,
-            string oldSection, string oldKey, string russianKey, RiskOfOptions.OptionConfigs.BaseOptionConfig.IsDisabledDelegate disabled = null)
+            string oldSection, string oldKey, string russianKey, BaseOptionConfig.IsDisabledDelegate disabled = null)
             => Settings.Bind(config, "Items", name, value, english, russian,
                 c => ConditionalRows.Register(Settings.Number(c, 0, 30, disabled), disabled), oldSection, oldKey, russianKey, new AcceptableValueRange<int>(0, int.MaxValue));
         /// <summary>
