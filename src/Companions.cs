@@ -341,8 +341,8 @@ static class Companions
                 return true;
 
             int level = devotedLemurianController.DevotedEvolutionLevel;
-            // This runs before the level-2 check. Since the level is not 2, the stock level-3 evolution
-            // still runs after the swap to GupBody.
+            // This runs before the level-2 check. Since the level is not 2, the stock level-3
+            // evolution still runs after the swap to GupBody.
             if (level == 3 && body.name == "GeepBody")
                 Evolve(master, "GupBody");
             if (level != 2)
