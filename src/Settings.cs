@@ -44,7 +44,7 @@ namespace MelraBex
         {
             private static void Postfix(ModOptionPanelController __instance, string modGuid)
             {
-                if (modGuid != "obnetor.MelraBex")
+                if (modGuid != Plugin.Id)
                 {
                     return;
                 }
@@ -152,9 +152,9 @@ namespace MelraBex
                 english += "\n\n" + string.Join("\n", choices.Select(choice => choice.English + " — " + choice.EnglishDescription));
                 russian += "\n\n" + string.Join("\n", choices.Select(choice => choice.Russian + " — " + choice.RussianDescription));
             }
-            ModSettingsManager.AddOption(option, "obnetor.MelraBex", ModName,
+            ModSettingsManager.AddOption(option, Plugin.Id, ModName,
                 Token(key, russianKey ?? oldKey ?? key), Token(english, russian));
-            ModSettingsManager.SetCategoryNameToken("obnetor.MelraBex", option, categoryToken);
+            ModSettingsManager.SetCategoryNameToken(Plugin.Id, option, categoryToken);
             if (choices != null)
             {
                 var choiceNames = Enum.GetNames(typeof(T));
@@ -163,7 +163,7 @@ namespace MelraBex
                     // Both loops read Enum.GetNames, so choices[index] matches choiceNames[index].
                     // Spaces become underscores and the whole token is upper-cased, so "Item
                     // growth" turns into "ITEM_GROWTH".
-                    var token = ("RISK_OF_OPTIONS.obnetor.MelraBex." + option.Category + "." +
+                    var token = ("RISK_OF_OPTIONS." + Plugin.Id + "." + option.Category + "." +
                         option.Name + "." + option.OptionTypeName + ".item." + choiceNames[index]).Replace(" ", "_").ToUpper();
                     Translations[token] = (choices[index].English, choices[index].Russian);
                 }
@@ -276,7 +276,7 @@ namespace MelraBex
         {
             ModSettingsManager.SetModDescriptionToken(Token(
                 "Shared inventory for the team's egg companions. The host controls gameplay settings.",
-                "Общий инвентарь питомцев команды. Настройки игрового процесса задаёт хост."), "obnetor.MelraBex", ModName);
+                "Общий инвентарь питомцев команды. Настройки игрового процесса задаёт хост."), Plugin.Id, ModName);
         }
 
         /// <summary>

@@ -304,7 +304,7 @@ namespace MelraBex
                     // Only positive counts are stored, keyed by item name.
                     if (count > 0) items[ItemCatalog.GetItemDef(index).name] = count;
                 }
-            data["obnetor.MelraBex"] = new SavedPool
+            data[Plugin.Id] = new SavedPool
             {
                 Items = items,
                 Lemurs = ProgressSave.TakeSnapshot(),
@@ -322,7 +322,7 @@ namespace MelraBex
         internal static void Load(SaveFile file)
         {
             if (!NetworkServer.active) return;
-            SavedPool saved = file.TryGetModdedData<SavedPool>("obnetor.MelraBex");
+            SavedPool saved = file.TryGetModdedData<SavedPool>(Plugin.Id);
             if (saved == null) return;
 
             // Retired stacks are restored before companions register and before saved totals are
@@ -491,7 +491,7 @@ namespace MelraBex
             {
                 // Intercepts only when the save being loaded contains this mod's data. Binding
                 // waits until Load picks the pool.
-                if (!NetworkServer.active || !Loading.IsLoading || !master || Loading.CurrentSave?.TryGetModdedData<SavedPool>("obnetor.MelraBex") == null) return true;
+                if (!NetworkServer.active || !Loading.IsLoading || !master || Loading.CurrentSave?.TryGetModdedData<SavedPool>(Plugin.Id) == null) return true;
                 __result = ForOwner(master, bind: false);
                 return false;
             }

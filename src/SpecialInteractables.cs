@@ -28,7 +28,7 @@ internal sealed class SpecialInteractableContent : IContentPackProvider
 
     GameObject[] networkPrefabs = Array.Empty<GameObject>();
 
-    public string identifier => "obnetor.MelraBex";
+    public string identifier => Plugin.Id;
 
     internal static void Install() =>
         ContentManager.collectContentPackProviders += add => add(new SpecialInteractableContent());
@@ -46,7 +46,7 @@ internal sealed class SpecialInteractableContent : IContentPackProvider
             foreach (GameObject prefab in prefabs)
             {
                 // Unity NetworkHash128.Parse requires Unity's real 32-character hexadecimal representation.
-                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes("obnetor.MelraBex/" + prefab.name));
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(Plugin.Id + "/" + prefab.name));
                 AssetId(prefab.GetComponent<NetworkIdentity>()) =
                     NetworkHash128.Parse(BitConverter.ToString(hash).Replace("-", ""));
             }
