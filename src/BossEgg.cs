@@ -98,7 +98,7 @@ internal sealed class BossEgg : MonoBehaviour {
 		private static IEnumerable<System.Reflection.MethodBase> TargetMethods() {
 			yield return AccessTools.Method(typeof(SummonEggs), "SummonEgg");
 			yield return AccessTools.Method(typeof(DeployMinions), "SummonMinion");
-			yield return AccessTools.Method(typeof(EntityStates.GrandParentBoss.Offspring), "SpawnPods");
+			yield return AccessTools.Method(typeof(Offspring), "SpawnPods");
 		}
 
 		private static bool Prefix(EntityState __instance) {

@@ -74,7 +74,7 @@ internal static class Followers
             // Tries shuffled nodes 3 to 20 units from the target, excluding NoCharacterSpawn. The
             // first resolvable node wins; with none, the pet stays put.
             foreach (var node in graph.FindNodesInRangeWithFlagConditions(target.corePosition, 3f, 20f,
-                         RoR2.HullMask.None, RoR2.Navigation.NodeFlags.None, RoR2.Navigation.NodeFlags.NoCharacterSpawn, false)
+                         HullMask.None, RoR2.Navigation.NodeFlags.None, RoR2.Navigation.NodeFlags.NoCharacterSpawn, false)
                          .OrderBy(_ => UnityEngine.Random.value))
             {
                 if (!graph.GetNodePosition(node, out Vector3 position)) continue;

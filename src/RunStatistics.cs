@@ -143,7 +143,7 @@ namespace MelraBex
                 Publish(newRunReport.runGuid, report);
                 // Clients that miss this broadcast can still ask for the report through
                 // ReportRequest.
-                new ReportMessage { RunId = newRunReport.runGuid, Data = report }.Send(R2API.Networking.NetworkDestination.Clients);
+                new ReportMessage { RunId = newRunReport.runGuid, Data = report }.Send(NetworkDestination.Clients);
             }
         }
 
@@ -251,7 +251,7 @@ namespace MelraBex
             if (NetworkServer.active || !NetworkClient.active || ClientScene.readyConnection == null || runId == Guid.Empty)
                 return false;
             requestedRun = runId;
-            new ReportRequest { RunId = runId }.Send<ReportRequest, ReportReply>(R2API.Networking.NetworkDestination.Server);
+            new ReportRequest { RunId = runId }.Send<ReportRequest, ReportReply>(NetworkDestination.Server);
             return true;
         }
 

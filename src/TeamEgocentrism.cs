@@ -56,7 +56,7 @@ internal static class TeamEgocentrism
         /// Shared-inventory lemurians skip the personal transform, so only Tick converts pool
         /// items. Every other body proceeds as normal.
         /// </summary>
-        static bool Prefix(UnityEngine.Component __instance)
+        static bool Prefix(Component __instance)
         {
             CharacterBody body = __instance.GetComponent<CharacterBody>();
             return !body || !body.master || !body.master.TryGetComponent(out DevotedLemurianController controller) || !SharedInventory.Owns(controller);
