@@ -83,7 +83,7 @@ namespace MelraBex
             if (AspectRules.Maximum > 0)
             {
                 var eligible = AspectRules.Eligible(isLowLevel ? EliteDef.DevotionEvolutionLevel.Low : EliteDef.DevotionEvolutionLevel.Medium);
-                choice = eligible.FirstOrDefault(equipment => equipment.passiveBuffDef.name == Data.NativeAspect);
+                choice = eligible.FirstOrDefault(MatchesNativeAspect);
                 if (!choice && eligible.Length > 0) choice = eligible[UnityEngine.Random.Range(0, eligible.Length)];
             }
             if (choice) { Data.NativeAspect = choice.passiveBuffDef.name; if (choice != current) inventory.SetEquipmentIndex(choice.equipmentIndex, inventory.activeEquipmentLocation); if (reroll) RunStatistics.Current.AspectsEarned++; return choice.passiveBuffDef; }
